@@ -109,7 +109,7 @@ public class Player : Humanoid
     }
 
     /// <summary>
-    /// The game's teleport: the loading screen fades in over a second, the player is moved at 2 s,
+    /// The game's teleport: the loading screen fades in over 0.9 s, the player is moved at 2 s,
     /// and the teleport ends once 8 s have passed and the place has loaded with a floor under it.
     /// A near teleport moves at once.
     /// </summary>
@@ -124,7 +124,7 @@ public class Player : Humanoid
             m_teleporting = false;
             return;
         }
-        if (loading != null) loading.alpha = Mathf.MoveTowards(loading.alpha, 1f, dt);
+        if (loading != null) loading.alpha = Mathf.MoveTowards(loading.alpha, 1f, dt / 0.9f);
         m_teleportTimer += dt;
         if (m_teleportTimer > 2f && !m_teleportMoved) Move();
         if (m_teleportTimer > 8f && ZNetScene.instance.IsAreaReady(m_teleportTargetPos) && ZoneSystem.instance.FindFloor(m_teleportTargetPos, out _))
