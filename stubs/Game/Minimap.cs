@@ -110,12 +110,12 @@ public class Minimap : MonoBehaviour
         my = p.z / WorldSize + 0.5f;
     }
 
-    /// <summary>A map point's place on the large map image, from the image's centre; the image shows LargeZoom of the map across.</summary>
+    /// <summary>A map point's place on the large map image, from the image's centre; the image shows LargeZoom of the map from top to bottom.</summary>
     private Vector2 MapPointToLocalGuiPos(float mx, float my, RawImage img)
     {
         Rect r = img.rectTransform.rect;
         WorldToMapPoint(Centre, out float cx, out float cy);
-        float w = LargeZoom, h = LargeZoom * r.height / r.width;
+        float w = LargeZoom * r.width / r.height, h = LargeZoom;
         return new Vector2((mx - cx) / w * r.width, (my - cy) / h * r.height);
     }
 
@@ -125,12 +125,12 @@ public class Minimap : MonoBehaviour
         Rect r = m_mapImageLarge.rectTransform.rect;
         Vector3 local = m_mapImageLarge.transform.InverseTransformPoint(screen);
         WorldToMapPoint(Centre, out float cx, out float cy);
-        float mx = cx + local.x / r.width * LargeZoom, my = cy + local.y / r.height * LargeZoom * r.height / r.width;
+        float mx = cx + local.x / r.height * LargeZoom, my = cy + local.y / r.height * LargeZoom;
         return new Vector3((mx - 0.5f) * WorldSize, 0f, (my - 0.5f) * WorldSize);
     }
 
     /// <summary>Half a large pin, in metres at the current zoom.</summary>
-    private float PinInteractRadius => m_pinSizeLarge / 2f * LargeZoom * WorldSize / m_mapImageLarge.rectTransform.rect.width;
+    private float PinInteractRadius => m_pinSizeLarge / 2f * LargeZoom * WorldSize / m_mapImageLarge.rectTransform.rect.height;
 
     private void Update()
     {
@@ -155,7 +155,7 @@ public class Minimap : MonoBehaviour
         if (Input.GetMouseButton(0) && !Input.GetMouseButtonDown(0) && MouseDelta.sqrMagnitude > 0f)
         {
             m_dragged = true;
-            float metresPerPixel = LargeZoom * WorldSize / m_mapImageLarge.rectTransform.rect.width;
+            float metresPerPixel = LargeZoom * WorldSize / m_mapImageLarge.rectTransform.rect.height;
             m_mapOffset -= new Vector3(MouseDelta.x, 0f, MouseDelta.y) * metresPerPixel;
         }
         if (Input.GetMouseButtonUp(0) && !m_dragged)
