@@ -42,7 +42,7 @@ namespace Portaler.Tests
         [Fact]
         public void ClickOnPinTravels()
         {
-            string output = Host.Run(Host.NewData(), ThreePortals + "enter Oak; click 1300 800; click 250 118; wait 2; state; click 1116 540; wait 2; state");
+            string output = Host.Run(Host.NewData(), ThreePortals + "enter Oak; click 1300 800; click 250 118; wait 2; state; click 1048 540; wait 2; state");
             string[] states = output.Split("> state");
             Assert.Contains("player (0.0, 0.0, 10.0)", states[1]);
             Assert.Contains("player (200.0, 1.0, 11.0)", states[2]);
