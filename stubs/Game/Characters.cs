@@ -140,8 +140,8 @@ public class Player : Humanoid
         transform.position = m_teleportTargetPos;
         transform.rotation = m_teleportTargetRot;
         GetComponent<ZNetView>()?.GetZDO()?.SetPosition(m_teleportTargetPos);
-        if (m_doodadController is Sadle s && s.GetCharacter() != null)
-            s.GetCharacter().transform.position = m_teleportTargetPos;
+        // A saddle left behind is out of reach: the rider is off.
+        StopDoodadControl();
     }
 }
 
@@ -151,10 +151,10 @@ public class MonsterAI : MonoBehaviour
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) => m_follow = go;
 
-    /// <summary>Keeps within 3 m of whom it follows.</summary>
+    /// <summary>Keeps within 3 m of whom it follows, while its area is loaded.</summary>
     private void Update()
     {
-        if (m_follow == null) return;
+        if (m_follow == null || !ZNetScene.instance.IsAreaReady(transform.position)) return;
         Vector3 to = m_follow.transform.position - transform.position;
         to.y = 0f;
         if (to.magnitude > 3f) transform.position += to.normalized * Mathf.Min(to.magnitude - 3f, 6f * Time.deltaTime);
@@ -175,6 +175,12 @@ public class Sadle : MonoBehaviour, IDoodadController
         p.StartDoodadControl(this);
         p.transform.position = transform.position;
         return true;
+    }
+
+    /// <summary>The mount carries its rider: it stays under them.</summary>
+    private void Update()
+    {
+        if (m_user != null) GetCharacter().transform.position += m_user.transform.position - transform.position;
     }
 }
 
@@ -199,6 +205,15 @@ public class Vagon : MonoBehaviour
     }
 
     private void OnDestroy() => m_instances.Remove(this);
+
+    /// <summary>The puller drags the hitch along; out of reach or tipped over, the cart comes loose.</summary>
+    private void Update()
+    {
+        if (m_attachedObject == null) return;
+        if (!CanAttach(m_attachedObject)) { Detach(); return; }
+        Vector3 gap = m_attachedObject.transform.position + m_attachOffset - m_attachPoint.position;
+        transform.position += new Vector3(gap.x, 0f, gap.z);
+    }
 
     public bool IsAttached(Character character) => m_attachedObject != null && m_attachedObject == character.gameObject;
 
