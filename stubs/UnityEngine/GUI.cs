@@ -142,6 +142,7 @@ namespace UnityEngine
         private static Rect s_clip;
         private static Rect? s_pressed;
         private static string s_nextName;
+        private static bool s_allSelected;
         private static readonly Dictionary<string, int> Named = new Dictionary<string, int>();
         private static int s_autoId;
         private static List<(string text, Rect rect)> s_drawing = new List<(string, Rect)>();
@@ -231,8 +232,12 @@ namespace UnityEngine
         public static void SetNextControlName(string name) => s_nextName = name;
         public static string GetNameOfFocusedControl() =>
             Named.FirstOrDefault(kv => kv.Value == GUIUtility.keyboardControl && kv.Value != 0).Key ?? "";
-        public static void FocusControl(string name) =>
+        /// <summary>Focuses the named control; a text field focused so has all its text selected.</summary>
+        public static void FocusControl(string name)
+        {
             GUIUtility.keyboardControl = name != null && Named.TryGetValue(name, out int id) ? id : 0;
+            s_allSelected = true;
+        }
 
         public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record(position, text);
@@ -270,7 +275,8 @@ namespace UnityEngine
 
         /// <summary>
         /// A one-line text field: a mouse-down inside (or FocusControl) focuses it; while focused,
-        /// typed characters are added and Backspace deletes, up to maxLength.
+        /// typed characters are added and Backspace deletes, up to maxLength; a key while the text
+        /// is all selected (after FocusControl) replaces it.
         /// </summary>
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style)
         {
@@ -280,18 +286,22 @@ namespace UnityEngine
             if (e.type == EventType.MouseDown && position.Contains(e.mousePosition) && Visible(e.mousePosition))
             {
                 GUIUtility.keyboardControl = id;
+                s_allSelected = false;
                 e.Use();
             }
             else if (e.type == EventType.KeyDown && GUIUtility.keyboardControl == id)
             {
                 if (e.keyCode == KeyCode.Backspace)
                 {
-                    if (text.Length > 0) text = text.Substring(0, text.Length - 1);
+                    if (text.Length > 0) text = s_allSelected ? "" : text.Substring(0, text.Length - 1);
+                    s_allSelected = false;
                     changed = true;
                     e.Use();
                 }
                 else if (e.character != '\0' && !char.IsControl(e.character))
                 {
+                    if (s_allSelected) text = "";
+                    s_allSelected = false;
                     if (maxLength <= 0 || text.Length < maxLength) text += e.character;
                     changed = true;
                     e.Use();
