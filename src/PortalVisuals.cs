@@ -133,6 +133,7 @@ namespace Portaler {
 					float scale = Mathf.Max(1f, Mathf.Max(orig.Emission.r, Mathf.Max(orig.Emission.g, orig.Emission.b)));
 					tw.m_colorTargetfound = new Color(target.r * scale, target.g * scale, target.b * scale, orig.Emission.a);
 				}
+				if (orig.Light != null) orig.Light.color = off ? orig.LightColor : Recolor(orig.LightColor, target);
 				foreach (FireOrig f in orig.Fire) {
 					if (f.Ps == null) continue;
 					float t = f.Amount;
