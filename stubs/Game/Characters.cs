@@ -1,5 +1,5 @@
 // Stand-in for the game's characters: the player (position, messages, the game's teleport with
-// its timings, riding), tamed creatures and their AI, saddles and carts.
+// its timings, riding, death and respawn), tamed creatures and their AI, saddles and carts.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -98,6 +98,19 @@ public class Player : Humanoid
         m_teleportTargetPos = pos;
         m_teleportTargetRot = rot;
         return true;
+    }
+
+    /// <summary>
+    /// The game's death: a grave pin named with the day (a day lasts 20 minutes, the first is
+    /// day 1), then a respawn at the spawn point.
+    /// </summary>
+    public void Die()
+    {
+        Minimap.instance.AddPin(transform.position, Minimap.PinType.Death, "$hud_mapday " + (1 + (int)(Time.time / 1200f)), true, false);
+        m_teleporting = false;
+        transform.position = Vector3.zero;
+        GetComponent<ZNetView>()?.GetZDO()?.SetPosition(Vector3.zero);
+        OnSpawned();
     }
 
     /// <summary>Use (or the pad's A) acts on what the player looks at, unless the text input shows.</summary>
