@@ -103,7 +103,7 @@ namespace Portaler.Tests
             string[] screens = After(output, "screen");
             Assert.Contains("0 of 2 portals match \"m\"", screens[0]);
             Assert.Contains("map Large", After(output, "state")[0]);
-            Assert.Contains("] Oakx", screens[1]);
+            Assert.Contains("] 1 / 25", screens[1]);
             Assert.DoesNotContain("Save  (Enter)", screens[2]);
             Assert.Contains("] Oak\n", screens[3]);
         }
