@@ -278,10 +278,10 @@ namespace Portaler
         /// </summary>
         private static bool _filtering;
         /// <summary>
-        /// True while typing goes to the search box or a window is open; outside code uses it to
-        /// keep those keys from the game.
+        /// True while typing goes to the search box, a window is open or a link end is picked;
+        /// outside code uses it to keep those keys from the game.
         /// </summary>
-        public static bool BlocksKeys { get { return SearchFocused || WindowOpen; } }
+        public static bool BlocksKeys { get { return SearchFocused || WindowOpen || Picking; } }
         /// <summary>
         /// True while any pop-up window is open. It decides input routing, hides the hover and is
         /// part of the dimming conditions. Link picking is not counted, because the link window is

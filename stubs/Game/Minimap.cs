@@ -132,12 +132,13 @@ public class Minimap : MonoBehaviour
     /// <summary>Half a large pin, in metres at the current zoom.</summary>
     private float PinInteractRadius => m_pinSizeLarge / 2f * LargeZoom * WorldSize / m_mapImageLarge.rectTransform.rect.width;
 
+    /// <summary>The map key, Escape and B switch the mode unless the map's text input holds the keys; a text box shown takes all input.</summary>
     private void Update()
     {
         Player player = Player.m_localPlayer;
         if (player == null) return;
-        bool takeInput = !InTextInput();
-        if (takeInput && (ZInput.GetButtonDown("Map") || (m_mode == MapMode.Large && (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")))))
+        bool takeInput = !TextInput.IsVisible();
+        if (takeInput && !InTextInput() && (ZInput.GetButtonDown("Map") || (m_mode == MapMode.Large && (Input.GetKeyDown(KeyCode.Escape) || ZInput.GetButtonDown("JoyButtonB")))))
             SetMapMode(m_mode == MapMode.Large ? MapMode.Small : MapMode.Large);
         UpdateMap(player, Time.deltaTime, takeInput);
         UpdatePins();

@@ -1,6 +1,7 @@
 // Stand-in for the game engine's immediate-mode GUI: events, styles, buttons, text fields, the
-// automatic layout and scroll views. Text drawn on Repaint is recorded with its rectangle in
-// screen pixels (GUI.Drawn), which is what the example host shows as the screen.
+// automatic layout and scroll views. Text (and "<texture>" for a texture) drawn on Repaint is
+// recorded with its rectangle in screen pixels (GUI.Drawn), which is what the example host shows
+// as the screen.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -305,10 +306,11 @@ namespace UnityEngine
         }
         public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        /// <summary>A drawn texture is recorded as "&lt;texture&gt;", a tag the host's clicks on text never match.</summary>
+        public static void DrawTexture(Rect position, Texture image) { if (image != null) Record(position, "<texture>"); }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => DrawTexture(position, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
     }

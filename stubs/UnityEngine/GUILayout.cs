@@ -148,11 +148,12 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>On Layout adds the entry; later it hands back the next recorded one.</summary>
+        /// <summary>On Layout adds the entry; later it hands back the next recorded one (a blank one once the event is used).</summary>
         internal static LayoutEntry Next(LayoutEntry fresh)
         {
             LayoutGroup g = Current;
             if (s_layout) { g.items.Add(fresh); return fresh; }
+            if (Event.current?.type == EventType.Used) return fresh;
             LayoutEntry e = g.cursor < g.items.Count ? g.items[g.cursor] : fresh;
             g.cursor++;
             return e;
@@ -255,7 +256,7 @@ namespace UnityEngine
                 barWidth = alwaysShowVertical ? (verticalScrollbar?.fixedWidth > 0f ? verticalScrollbar.fixedWidth : 15f) : 0f };
             GUILayoutUtility.Apply(fresh, options);
             var g = (LayoutGroup)GUILayoutUtility.Next(fresh);
-            if (!GUILayoutUtility.Layout)
+            if (!GUILayoutUtility.Layout && Event.current.type != EventType.Used)
             {
                 float max = Mathf.Max(0f, g.inner.rect.height - g.rect.height);
                 Event e = Event.current;
