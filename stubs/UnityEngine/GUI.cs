@@ -1,6 +1,7 @@
 // Stand-in for the game engine's immediate-mode GUI: events, styles, buttons, text fields, the
 // automatic layout and scroll views. Text drawn on Repaint is recorded with its rectangle in
-// screen pixels (GUI.Drawn), which is what the example host shows as the screen.
+// screen pixels (GUI.Drawn), and textures are counted (GUI.TexturesDrawn): that is what the
+// example host shows as the screen.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -181,7 +182,15 @@ namespace UnityEngine
 
         internal static string Plain(string text, bool rich) => rich ? Regex.Replace(text ?? "", "<[^>]+>", "") : text ?? "";
 
-        internal static void BeginFrame() => s_drawing = new List<(string, Rect)>();
+        /// <summary>How many textures the last Repaint drew with DrawTexture(rect, texture).</summary>
+        public static int TexturesDrawn { get; private set; }
+        private static int s_textures;
+
+        internal static void BeginFrame()
+        {
+            s_drawing = new List<(string, Rect)>();
+            s_textures = 0;
+        }
 
         internal static void RunPass(Action onGui, Event e, object owner)
         {
@@ -194,7 +203,7 @@ namespace UnityEngine
             s_clip = new Rect(0, 0, Screen.width, Screen.height);
             GUILayoutUtility.BeginPass(e.type == EventType.Layout, owner);
             onGui();
-            if (e.type == EventType.Repaint) Drawn = s_drawing;
+            if (e.type == EventType.Repaint) { Drawn = s_drawing; TexturesDrawn = s_textures; }
         }
 
         internal static void Record(Rect local, string text)
@@ -315,10 +324,14 @@ namespace UnityEngine
         }
         public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
 
-        public static void DrawTexture(Rect position, Texture image) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) { }
+        /// <summary>A drawn texture is recorded as "&lt;texture&gt;", a tag the host's clicks on text never match.</summary>
+        public static void DrawTexture(Rect position, Texture image)
+        {
+            if (image != null && Event.current?.type == EventType.Repaint && ToScreen(position).Overlaps(s_clip)) s_textures++;
+        }
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => DrawTexture(position, image);
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) { }
         public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) { }
     }
