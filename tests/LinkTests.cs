@@ -56,8 +56,8 @@ namespace Portaler.Tests
         {
             string data = Host.NewData();
             string output = Host.Run(data, Three + "enter Oak; wait 1; click Cliff right; screen; click Link...; click Link; wait 0.5; "
-                + "click 726 509 right; screen; click Remove link; wait 0.5; click 726 509 right; click Favorite: mine; wait 0.5; "
-                + "click 726 509 right; key Escape; screen; click 726 509 right; click Travel here; wait 3; state");
+                + "click 828 522 right; screen; click Remove link; wait 0.5; click 828 522 right; click Favorite: mine; wait 0.5; "
+                + "click 828 522 right; key Escape; screen; click 828 522 right; click Travel here; wait 3; state");
             string menu = Screen(output, 0);
             foreach (string item in new[] { "Travel here", "Edit portal...", "Link...", "Favorite: mine" }) Assert.Contains(item, menu);
             Assert.DoesNotContain("Remove link", menu);
