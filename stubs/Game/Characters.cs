@@ -29,7 +29,6 @@ public class Character : MonoBehaviour
     public bool IsTamed() => m_tamed;
     public bool IsDead() => m_dead;
     public virtual bool IsAttached() => false;
-    public virtual string GetHoverName() => name;
 }
 
 public class Humanoid : Character

@@ -128,7 +128,6 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public string GetString(string name, string defaultValue = "") => m_strings.TryGetValue(name, out string s) ? s : defaultValue;
     public void Set(string name, string value) => m_strings[name] = value;
-    public long GetLong(string name, long defaultValue = 0L) => m_longs.TryGetValue(name, out long l) ? l : defaultValue;
     public void Set(string name, long value) => m_longs[name] = value;
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;

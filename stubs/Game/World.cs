@@ -192,7 +192,6 @@ public class ItemDrop
 public class Inventory
 {
     private readonly List<ItemDrop> m_items = new List<ItemDrop>();
-    public List<ItemDrop> GetAllItems() => m_items;
     public void AddItem(ItemDrop item) => m_items.Add(item);
     public bool IsTeleportable(bool allowAllItems = false) => allowAllItems || m_items.All(i => i.m_teleportable);
 }

@@ -25,17 +25,15 @@ namespace UnityEngine
         public int button;
         public KeyCode keyCode;
         public char character;
-        public int clickCount = 1;
         public Event() { }
         public Event(Event other)
         {
             screenMousePosition = other.screenMousePosition; m_type = other.m_type; rawType = other.rawType;
-            delta = other.delta; button = other.button; keyCode = other.keyCode; character = other.character; clickCount = other.clickCount;
+            delta = other.delta; button = other.button; keyCode = other.keyCode; character = other.character;
         }
         public static Event current { get; set; }
         public Vector2 mousePosition { get => GUI.ToLocal(screenMousePosition); set => screenMousePosition = GUI.ToScreen(value); }
         public bool isMouse => rawType == EventType.MouseDown || rawType == EventType.MouseUp || rawType == EventType.MouseMove || rawType == EventType.MouseDrag;
-        public bool isKey => rawType == EventType.KeyDown || rawType == EventType.KeyUp;
         public bool shift => false;
         public void Use() { if (m_type != EventType.Repaint && m_type != EventType.Layout) m_type = EventType.Used; }
     }
@@ -68,8 +66,6 @@ namespace UnityEngine
         public TextClipping clipping;
         public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset(), overflow = new RectOffset();
         public float fixedWidth, fixedHeight;
-        public bool stretchWidth, stretchHeight;
-        public Vector2 contentOffset;
         public string name = "";
 
         public GUIStyle() { }
@@ -79,8 +75,8 @@ namespace UnityEngine
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping;
             padding = Copy(other.padding); margin = Copy(other.margin); border = Copy(other.border); overflow = Copy(other.overflow);
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            contentOffset = other.contentOffset; name = other.name;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
+            name = other.name;
         }
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
         private static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
@@ -130,7 +126,7 @@ namespace UnityEngine
 
     public sealed class GUILayoutOption
     {
-        internal enum Kind { Width, Height, ExpandWidth, ExpandHeight }
+        internal enum Kind { Width, Height, ExpandWidth }
         internal readonly Kind kind;
         internal readonly float value;
         internal GUILayoutOption(Kind kind, float value) { this.kind = kind; this.value = value; }

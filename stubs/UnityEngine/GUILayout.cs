@@ -185,7 +185,6 @@ namespace UnityEngine
                     case GUILayoutOption.Kind.Width: e.width = o.value; break;
                     case GUILayoutOption.Kind.Height: e.height = o.value; break;
                     case GUILayoutOption.Kind.ExpandWidth: e.expandW = o.value > 0f; break;
-                    case GUILayoutOption.Kind.ExpandHeight: e.expandH = o.value > 0f; break;
                 }
             }
         }
@@ -204,7 +203,6 @@ namespace UnityEngine
         public static GUILayoutOption Width(float w) => new GUILayoutOption(GUILayoutOption.Kind.Width, w);
         public static GUILayoutOption Height(float h) => new GUILayoutOption(GUILayoutOption.Kind.Height, h);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
 
         public static void BeginArea(Rect screenRect)
         {

@@ -22,8 +22,6 @@ namespace UnityEngine
             obj.m_destroyed = true;
             obj.OnDestroyed();
         }
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
         internal virtual void OnDestroyed() { }
 
         public static T[] FindObjectsOfType<T>() where T : Object => EngineLoop.AllObjects().OfType<T>().ToArray();
@@ -149,16 +147,12 @@ namespace UnityEngine
             p?.m_children.Add(this);
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int i) => m_children[i];
-        public int GetSiblingIndex() => m_parent?.m_children.IndexOf(this) ?? 0;
         public void SetSiblingIndex(int i)
         {
             if (m_parent == null) return;
             m_parent.m_children.Remove(this);
             m_parent.m_children.Insert(Math.Max(0, Math.Min(i, m_parent.m_children.Count)), this);
         }
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         public Vector3 position
@@ -193,15 +187,12 @@ namespace UnityEngine
             Vector3 l = Quaternion.Inverse(rotation) * (p - position), s = lossyScale;
             return new Vector3(l.x / s.x, l.y / s.y, s.z == 0f ? 0f : l.z / s.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Transform Find(string n) => m_children.FirstOrDefault(c => c.name == n);
     }
 
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class Coroutine
@@ -222,7 +213,5 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => EngineLoop.Start(this, routine);
-        public void StopCoroutine(Coroutine c) => EngineLoop.Stop(c);
-        public void StopAllCoroutines() => EngineLoop.StopAll(this);
     }
 }

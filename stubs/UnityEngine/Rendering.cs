@@ -53,7 +53,6 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { for (int i = 0; i < m_pixels.Length && i < colors.Length; i++) m_pixels[i] = colors[i]; }
         public Color[] GetPixels() => m_pixels.Select(c => (Color)c).ToArray();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -111,7 +110,6 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; }
         public bool HasProperty(string name) => m_floats.ContainsKey(name);
         public float GetFloat(string name) => m_floats.TryGetValue(name, out float f) ? f : 0f;
-        public void SetFloat(string name, float value) => m_floats[name] = value;
     }
 
     public class Renderer : Component
@@ -229,7 +227,6 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
         public Vector3 center { get; set; }
         public Bounds bounds => new Bounds(transform.TransformPoint(center), Abs(transform.rotation, Scale(size, transform.lossyScale)));
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         private static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         private static Vector3 Abs(Quaternion q, Vector3 s)
         {
@@ -245,8 +242,6 @@ namespace UnityEngine
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public void WakeUp() { }
-        public void MovePosition(Vector3 p) => position = p;
     }
 
     public class Joint : Component
