@@ -2,13 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Portaler.Tests.Host;
 
 namespace Portaler.Tests
 {
     public class EditTests
     {
-        private static string DataFile(string data) => Path.Combine(data, "worlds", "World.portaler.txt");
-
         // J10: E on a hovered row opens the edit window; the typed name becomes the portal's tag
         // through the server; T opens it again, and a category tile with Save is stored on the
         // server and filters the list.

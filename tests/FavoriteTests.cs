@@ -1,24 +1,12 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Portaler.Tests.Host;
 
 namespace Portaler.Tests
 {
     public class FavoriteTests
     {
-        private static string DataFile(string data) => Path.Combine(data, "worlds", "World.portaler.txt");
-
-        private static void InOrder(string screen, params string[] texts)
-        {
-            int at = -1;
-            foreach (string t in texts)
-            {
-                int next = screen.IndexOf(t, at + 1);
-                Assert.True(next > at, "\"" + t + "\" not after the text before it in:\n" + screen);
-                at = next;
-            }
-        }
-
         // J9: the star cycles none → mine → shared → none, on the row and in the server's file;
         // mine are the player's own, shared are seen by another player too; favourites dragged by
         // their grips keep that order after a restart; a removed portal leaves the group and file.

@@ -3,6 +3,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using Xunit;
 
 namespace Portaler.Tests
 {
@@ -35,6 +37,25 @@ namespace Portaler.Tests
             string output = p.StandardOutput.ReadToEnd();
             if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output); }
             return output + err.Result;
+        }
+
+        /// <summary>The server's data file beside the world's save file.</summary>
+        public static string DataFile(string data) => Path.Combine(data, "worlds", "World.portaler.txt");
+
+        /// <summary>What the host printed after each command that starts with the given text, in order.</summary>
+        public static string[] After(string output, string command) =>
+            output.Split("\n> ").Where(s => s.StartsWith(command)).ToArray();
+
+        /// <summary>Each text is found in the screen, each after the one before.</summary>
+        public static void InOrder(string screen, params string[] texts)
+        {
+            int at = -1;
+            foreach (string t in texts)
+            {
+                int next = screen.IndexOf(t, at + 1);
+                Assert.True(next > at, "\"" + t + "\" not after the text before it in:\n" + screen);
+                at = next;
+            }
         }
 
         /// <summary>Sets one entry of the plugin's config file, as a player edits it.</summary>

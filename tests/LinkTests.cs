@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Portaler.Tests.Host;
 
 namespace Portaler.Tests
 {
@@ -14,8 +15,7 @@ namespace Portaler.Tests
             File.ReadAllLines(Path.Combine(data, "worlds", "World.portaler.txt")).Where(l => l.StartsWith("link ")));
 
         /// <summary>What the n-th command starting with cmd printed.</summary>
-        private static string After(string output, string cmd, int n) => output.Split("\n> ").Where(b => b.StartsWith(cmd)).ElementAt(n);
-        private static string Screen(string output, int n) => After(output, "screen", n);
+        private static string Screen(string output, int n) => After(output, "screen")[n];
 
         // J12: L on a row opens the link window (Oak → Birch); one way stores one link line on the
         // server; walking into Oak then travels straight to Birch.
@@ -85,8 +85,8 @@ namespace Portaler.Tests
             Assert.Equal(2, states[1].Split("message: Press L again to remove the link to Birch").Length - 1);
             Assert.Contains("message: Oak is an open portal again", states[2]);
             Assert.Equal("link 2000_0_100 0_0_100", Links(data));
-            Assert.EndsWith("] Remove link", After(output, "look", 1).Trim());
-            Assert.EndsWith("] Link", After(output, "look", 3).Trim());
+            Assert.EndsWith("] Remove link", After(output, "look")[1].Trim());
+            Assert.EndsWith("] Link", After(output, "look")[3].Trim());
         }
 
         // The server forgets the links of a removed portal; walking into a portal whose target has

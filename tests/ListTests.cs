@@ -1,5 +1,6 @@
 using System.IO;
 using Xunit;
+using static Portaler.Tests.Host;
 
 namespace Portaler.Tests
 {
@@ -13,18 +14,6 @@ namespace Portaler.Tests
             "enter Oak; click Pine; wait 2; walk 1200 30; enter Pine; click Bog; wait 2; walk 2600 30; enter Bog; ";
 
         private static string Prefs(string data) => Path.Combine(data, "Portaler.prefs");
-
-        /// <summary>Each text is found in the screen, each after the one before.</summary>
-        private static void InOrder(string screen, params string[] texts)
-        {
-            int at = -1;
-            foreach (string t in texts)
-            {
-                int next = screen.IndexOf(t, at + 1);
-                Assert.True(next > at, "\"" + t + "\" not after the text before it in:\n" + screen);
-                at = next;
-            }
-        }
 
         // J8: groups in their order with their titles; a header click folds, a grip drag moves a
         // group, a sort button sorts (again: reversed), a count box sets the rows shown; fold,

@@ -3,16 +3,13 @@ using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
+using static Portaler.Tests.Host;
 
 namespace Portaler.Tests
 {
     public class PadTests
     {
         private const string Four = "portal 0 10 Oak; portal 200 10 Birch; portal 400 10 Cedar; portal 600 10 Dogwood; wait 1";
-
-        // What the host printed after each command that starts with the given text, in order.
-        private static string[] After(string output, string command) =>
-            output.Split("\n> ").Where(s => s.StartsWith(command)).ToArray();
 
         // J21: arrow keys move the focus from the first row (Dogwood) and Enter travels; the D-pad
         // moves, Y opens the focused row's menu, B closes that menu and not the map, X makes the row

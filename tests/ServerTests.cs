@@ -1,13 +1,12 @@
 using System.IO;
 using System.Linq;
 using Xunit;
+using static Portaler.Tests.Host;
 
 namespace Portaler.Tests
 {
     public class ServerTests
     {
-        private static string DataFile(string data) => Path.Combine(data, "worlds", "World.portaler.txt");
-
         // J2: the server registers its RPCs, scans the portals and sends the list, which the client
         // holds (a pin per portal); its data file lies beside the world's save file.
         [Fact]
