@@ -989,7 +989,7 @@ namespace Portaler
           hover = kv.Key;
         PortalInfo info;
         ById.TryGetValue(kv.Key, out info);
-        PortalVisuals.PinRing(data, info != null ? info.Color : 0);
+        PortalVisuals.PinRing(data, PortalUI.ShownColor(info));
 
         float target = 1f;
         if(large && Active)

@@ -2456,7 +2456,6 @@ namespace Portaler
                 return;
             }
             CloseWindows();
-            PortalPad.KeyNav = false;
             // Resets the pad window, so the pad focus starts on the window's default target.
             _padWin = -1;
             _renameFor = p;
@@ -2815,7 +2814,11 @@ namespace Portaler
                 }
                 if (ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter)
                 {
-                    SaveRename();
+                    // With KeyNav on, this is the Enter that opened the window from the menu.
+                    if (!PortalPad.KeyNav)
+                    {
+                        SaveRename();
+                    }
                     ev.Use();
                     return;
                 }

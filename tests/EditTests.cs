@@ -28,15 +28,17 @@ namespace Portaler.Tests
         }
 
         // J11: a red portal's glow, light and particles take red at their own brightness and alpha (the
-        // glow here is twice as bright as 1, the particles' alpha 0.85), and its pin gets a red ring.
+        // glow here is twice as bright as 1, the particles' alpha 0.85), and its pin gets a red ring,
+        // shown already while red is picked and not saved.
         [Fact]
         public void ColourTintsPortalAndRingsPin()
         {
             string data = Host.NewData();
-            string output = Host.Run(data, "portal 0 10 Oak; portal 200 10 Birch; wait 3; enter Oak; mouse 200 530; key C; click Red; click Save; wait 1; state");
+            string output = Host.Run(data, "portal 0 10 Oak; portal 200 10 Birch; wait 3; enter Oak; mouse 200 530; key C; click Red; state; click Save; wait 1; state");
+            Assert.Contains("ring (0.92, 0.29, 0.22, 1.00)", After(output, "state")[0]);
             Assert.Contains("portal \"Birch\" (200.0, 0.0, 10.0) glow (1.84, 0.59, 0.43, 1.00) light (0.93, 0.42, 0.36, 1.00) particles (0.93, 0.46, 0.40, 0.85)", output);
             Assert.Contains("portal \"Oak\" (0.0, 0.0, 10.0) glow (2.00, 1.10, 0.35, 1.00) light (1.00, 0.55, 0.20, 1.00) particles (1.00, 0.62, 0.25, 0.85)", output);
-            Assert.Contains("ring (0.92, 0.29, 0.22, 1.00)", output);
+            Assert.Contains("ring (0.92, 0.29, 0.22, 1.00)", After(output, "state")[1]);
             Assert.Contains("color 2000_0_100 4", File.ReadAllText(DataFile(data)));
         }
 

@@ -14,7 +14,8 @@ namespace Portaler.Tests
         // J21: arrow keys move the focus from the first row (Dogwood) and Enter travels; the D-pad
         // moves, Y opens the focused row's menu, B closes that menu and not the map, X makes the row
         // a favourite, RB changes the sort, A travels. With [Controls] Gamepad = false the pad does
-        // nothing in the list.
+        // nothing in the list; Down and Enter on a menu's "Edit portal..." open the edit window and
+        // leave it open.
         [Fact]
         public void ArrowKeysAndPadNavigateTheList()
         {
@@ -35,8 +36,10 @@ namespace Portaler.Tests
             Assert.Contains("Teleporting to Cedar", pad);
 
             Host.Setting(data, "Gamepad", "false");
-            string off = Host.Run(data, "walk 400 20; enter Cedar; wait 1; pad JoyDPadDown; pad JoyTabRight; pad JoyButtonA; wait 3; screen");
+            string off = Host.Run(data, "walk 400 20; enter Cedar; wait 1; pad JoyDPadDown; pad JoyTabRight; pad JoyButtonA; wait 3; screen; "
+                + "click Oak right; key DownArrow; key Return; screen");
             Assert.Contains("Name  A-Z", After(off, "screen")[0]);
+            Assert.Contains("Save  (Enter)", After(off, "screen")[1]);
             Assert.DoesNotContain("Teleporting", off);
         }
 
@@ -90,15 +93,16 @@ namespace Portaler.Tests
         }
 
         // J24: a key typed in the search field goes into the field, not to the map (M keeps it
-        // open); while the edit window is open and for 0.3 s after it closes, use does not reach
+        // open) nor to the portal looked at (E would edit it); while the edit window is open and for 0.3 s after it closes, use does not reach
         // the portal (it would open the window again with the stored name).
         [Fact]
         public void TypingStaysInTheFieldAndUseIsHeldAroundTheEditWindow()
         {
-            string output = Host.Run(Host.NewData(), "portal 0 10 Oak; portal 200 10 Birch; enter Oak; click Search; type m; screen; state; "
+            string output = Host.Run(Host.NewData(), "portal 0 10 Oak; portal 200 10 Birch; look Oak; enter Oak; click Search; type elm; key Return; screen; state; "
                 + "key Escape; key Escape; walk 0 5; look Oak; use; type x; use; screen; key Escape; use; screen; wait 0.5; use; screen");
             string[] screens = After(output, "screen");
-            Assert.Contains("0 of 2 portals match \"m\"", screens[0]);
+            Assert.Contains("0 of 2 portals match \"elm\"", screens[0]);
+            Assert.DoesNotContain("Portal renamed", output);
             Assert.Contains("map Large", After(output, "state")[0]);
             Assert.Contains("] 1 / 25", screens[1]);
             Assert.DoesNotContain("Save  (Enter)", screens[2]);

@@ -112,10 +112,10 @@ public class Player : Humanoid
         OnSpawned();
     }
 
-    /// <summary>Use (or the pad's A) acts on what the player looks at, unless the text input shows.</summary>
+    /// <summary>Use (or the pad's A) acts on what the player looks at, unless the text input or the large map shows.</summary>
     private void Update()
     {
-        if ((ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyButtonA")) && !TextInput.IsVisible() && m_hovering != null)
+        if ((ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyButtonA")) && !TextInput.IsVisible() && !Minimap.IsOpen() && m_hovering != null)
             m_hovering.GetComponentInParent<TeleportWorld>()?.Interact(this, false, false);
         UpdateTeleport(Time.deltaTime);
     }

@@ -320,7 +320,7 @@ namespace UnityEngine
         }
         public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
 
-        /// <summary>A drawn texture is recorded as "&lt;texture&gt;", a tag the host's clicks on text never match.</summary>
+        /// <summary>A texture drawn on Repaint inside the clip is counted in TexturesDrawn.</summary>
         public static void DrawTexture(Rect position, Texture image)
         {
             if (image != null && Event.current?.type == EventType.Repaint && ToScreen(position).Overlaps(s_clip)) s_textures++;
