@@ -586,6 +586,7 @@ namespace Portaler
           Favorites.Remove(p.Id);
           break;
       }
+      DataVersion++;
       ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_ToggleFav",
           LocalPlayerId, p.Id);
     }

@@ -64,8 +64,8 @@ namespace Portaler
 
       if (_picker != null) PickerInput(ev);
 
-      // A button released outside the window never reaches the list.
-      if (_drag != null && ev.type == EventType.MouseMove) _drag = null;
+      // A button released outside the window never reaches the list; the next Repaint ends the drag.
+      if (_drag != null && (ev.type == EventType.MouseMove || ev.type == EventType.Repaint && !Input.GetMouseButton(0))) _drag = null;
 
       // While the rename dialog is up, the list takes no clicks.
       bool dialog = TextInput.IsVisible();

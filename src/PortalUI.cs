@@ -446,8 +446,9 @@ namespace Portaler
             }
 
             // A plain mouse move ends any drag. While the button is held Unity sends MouseDrag
-            // instead, so a MouseMove means the button was released elsewhere.
-            if (e.type == EventType.MouseMove)
+            // instead, so a MouseMove means the button was released elsewhere. MouseMove comes
+            // only in the editor, so a Repaint with the button up ends it too.
+            if (e.type == EventType.MouseMove || (e.type == EventType.Repaint && !Input.GetMouseButton(0)))
             {
                 _drag = null;
                 _dragGroup = null;
