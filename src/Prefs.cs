@@ -54,7 +54,7 @@ public static class Prefs
 	{
 		get
 		{
-			if (!(Player.m_localPlayer != null))
+			if (Player.m_localPlayer == null)
 			{
 				return "0";
 			}
@@ -87,9 +87,9 @@ public static class Prefs
 		// place never appears twice; then the newest goes first and the list is cut to four.
 		value.RemoveAll((Vector3 v) => Utils.DistanceXZ(v, pos) < 1.5f && Mathf.Abs(v.y - pos.y) < 3f);
 		value.Insert(0, pos);
-		if (value.Count > 4)
+		if (value.Count > BackKeep)
 		{
-			value.RemoveRange(4, value.Count - 4);
+			value.RemoveRange(BackKeep, value.Count - BackKeep);
 		}
 		Save();
 	}
@@ -106,7 +106,7 @@ public static class Prefs
 			Load();
 			// Out-of-range values are clamped, e.g. 7 becomes 3 and 0 becomes 1; Load applies the
 			// same clamp when reading the file.
-			value = Mathf.Clamp(value, 1, 3);
+			value = Mathf.Clamp(value, 1, MaxBack);
 			if (_backCount != value)
 			{
 				_backCount = value;
@@ -125,7 +125,7 @@ public static class Prefs
 		set
 		{
 			Load();
-			value = Mathf.Clamp(value, 1, 5);
+			value = Mathf.Clamp(value, 1, MaxLastBuilt);
 			if (_lastBuiltCount != value)
 			{
 				_lastBuiltCount = value;
@@ -152,14 +152,14 @@ public static class Prefs
 		Load();
 		string key = name + "." + CharKey;
 		// Writes the file only when the key is new or the value differs.
-		if (!Misc.TryGetValue(key, out var value2) || !(value2 == value))
+		if (!Misc.TryGetValue(key, out var old) || old != value)
 		{
 			Misc[key] = value;
 			Save();
 		}
 	}
 
-	public static readonly string[] DefaultGroupOrder = new string[5] { "BACK", "TRIPS", "FAV", "LAST", "PORTALS" };
+	public static readonly string[] DefaultGroupOrder = new string[] { "BACK", "TRIPS", "FAV", "LAST", "PORTALS" };
 
 	private static readonly Dictionary<string, List<string>> GroupOrders = new Dictionary<string, List<string>>();
 
@@ -168,7 +168,7 @@ public static class Prefs
 		Load();
 		// Works on a copy, so callers never change the stored order; names not in
 		// DefaultGroupOrder are dropped.
-		List<string> list = ((!GroupOrders.TryGetValue(CharKey, out var value)) ? new List<string>() : new List<string>(value));
+		List<string> list = GroupOrders.TryGetValue(CharKey, out var value) ? new List<string>(value) : new List<string>();
 		list.RemoveAll((string k) => Array.IndexOf(DefaultGroupOrder, k) < 0);
 		// Each missing default group is inserted just before the first later default group already
 		// present, else appended. Example: stored FAV,BACK becomes TRIPS,FAV,BACK when TRIPS is
@@ -176,20 +176,20 @@ public static class Prefs
 		// TRIPS,FAV,BACK,LAST,PORTALS.
 		for (int i = 0; i < DefaultGroupOrder.Length; i++)
 		{
-			string text = DefaultGroupOrder[i];
-			if (!list.Contains(text))
+			string group = DefaultGroupOrder[i];
+			if (!list.Contains(group))
 			{
-				int num = list.Count;
+				int at = list.Count;
 				for (int j = i + 1; j < DefaultGroupOrder.Length; j++)
 				{
-					int num2 = list.IndexOf(DefaultGroupOrder[j]);
-					if (num2 >= 0)
+					int later = list.IndexOf(DefaultGroupOrder[j]);
+					if (later >= 0)
 					{
-						num = num2;
+						at = later;
 						break;
 					}
 				}
-				list.Insert(num, text);
+				list.Insert(at, group);
 			}
 		}
 		return list;
@@ -308,91 +308,90 @@ public static class Prefs
 			{
 				return;
 			}
-			string[] array = File.ReadAllLines(FilePath);
-			for (int i = 0; i < array.Length; i++)
+			string[] lines = File.ReadAllLines(FilePath);
+			for (int i = 0; i < lines.Length; i++)
 			{
-				int num = array[i].IndexOf('=');
+				int eq = lines[i].IndexOf('=');
 				// Lines with no '=' or with '=' as their first character are skipped, which also
 				// skips the "#" header line that Save writes.
-				if (num <= 0)
+				if (eq <= 0)
 				{
 					continue;
 				}
-				string text = array[i].Substring(0, num).Trim();
-				string text2 = array[i].Substring(num + 1).Trim();
-				switch (text)
+				string key = lines[i].Substring(0, eq).Trim();
+				string value = lines[i].Substring(eq + 1).Trim();
+				switch (key)
 				{
 				case "SortMode":
-					if (text2 == "Biome" || text2 == "Name" || text2 == "Distance")
+					if (value == "Biome" || value == "Name" || value == "Distance")
 					{
-						_mode = text2;
+						_mode = value;
 					}
 					break;
 				case "SortReversed":
 					// Only the exact text "true" turns reversal on; any other value reads as
 					// false.
-					_reversed = text2 == "true";
+					_reversed = value == "true";
 					break;
 				case "BackCount":
 				{
-					if (int.TryParse(text2, out var result))
+					if (int.TryParse(value, out var backCount))
 					{
-						_backCount = Mathf.Clamp(result, 1, 3);
+						_backCount = Mathf.Clamp(backCount, 1, MaxBack);
 					}
 					break;
 				}
 				case "LastBuiltCount":
 				{
-					if (int.TryParse(text2, out var result2))
+					if (int.TryParse(value, out var lastBuiltCount))
 					{
-						_lastBuiltCount = Mathf.Clamp(result2, 1, 5);
+						_lastBuiltCount = Mathf.Clamp(lastBuiltCount, 1, MaxLastBuilt);
 					}
 					break;
 				}
 				default:
-					if (text.StartsWith("Back."))
+					if (key.StartsWith("Back."))
 					{
 						List<Vector3> list = new List<Vector3>();
 						CultureInfo invariantCulture = CultureInfo.InvariantCulture;
-						string[] array2 = text2.Split('|');
-						foreach (string text3 in array2)
+						foreach (string spot in value.Split('|'))
 						{
-							string[] array3 = text3.Split(';');
+							string[] xyz = spot.Split(';');
 							// Each spot is x;y;z in invariant culture, with spots joined by '|';
 							// malformed spots are skipped, and a list with no valid spot is not
 							// stored.
-							if (array3.Length == 3 && float.TryParse(array3[0], NumberStyles.Float, invariantCulture, out var result3) && float.TryParse(array3[1], NumberStyles.Float, invariantCulture, out var result4) && float.TryParse(array3[2], NumberStyles.Float, invariantCulture, out var result5))
+							if (xyz.Length == 3 && float.TryParse(xyz[0], NumberStyles.Float, invariantCulture, out var x) && float.TryParse(xyz[1], NumberStyles.Float, invariantCulture, out var y) && float.TryParse(xyz[2], NumberStyles.Float, invariantCulture, out var z))
 							{
-								list.Add(new Vector3(result3, result4, result5));
+								list.Add(new Vector3(x, y, z));
 							}
 						}
 						if (list.Count > 0)
 						{
 							// The Substring removes the "Back." prefix and leaves the character
 							// key; the other prefixes are removed the same way by their lengths.
-							Back[text.Substring(5)] = list;
+							Back[key.Substring(5)] = list;
 						}
 					}
-					else if (text.StartsWith("Dest.") || text.StartsWith("Grave."))
+					else if (key.StartsWith("Dest.") || key.StartsWith("Grave."))
 					{
 						// Misc keeps the full key, matching how GetMisc and SetMisc build it.
-						Misc[text] = text2;
+						Misc[key] = value;
 					}
-					else if (text.StartsWith("Groups."))
+					else if (key.StartsWith("Groups."))
 					{
-						GroupOrders[text.Substring(7)] = new List<string>(text2.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+						GroupOrders[key.Substring(7)] = new List<string>(value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 					}
-					else if (text.StartsWith("Track."))
+					else if (key.StartsWith("Track."))
 					{
 						// The "-" placeholder written for an empty set is dropped, so it reads
 						// back as an empty set rather than as a missing one.
-						Tracked[text.Substring(6)] = new HashSet<string>(from n in text2.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
+						Tracked[key.Substring(6)] = new HashSet<string>(from n in value.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries)
 							where n != "-"
 							select n, StringComparer.OrdinalIgnoreCase);
 					}
-					else if (text.StartsWith("Collapsed."))
+					else if (key.StartsWith("Collapsed."))
 					{
-						Collapsed[text.Substring(10)] = new HashSet<string>(text2.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
+						Collapsed[key.Substring(10)] = new HashSet<string>(value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
 					}
 					break;
 				}
@@ -421,40 +420,38 @@ public static class Prefs
 				"BackCount=" + _backCount,
 				"LastBuiltCount=" + _lastBuiltCount
 			};
-			foreach (KeyValuePair<string, HashSet<string>> item in Collapsed)
+			foreach (KeyValuePair<string, HashSet<string>> folded in Collapsed)
 			{
-				if (item.Value.Count > 0)
+				if (folded.Value.Count > 0)
 				{
-					list.Add("Collapsed." + item.Key + "=" + string.Join(",", item.Value));
+					list.Add("Collapsed." + folded.Key + "=" + string.Join(",", folded.Value));
 				}
 			}
+			foreach (KeyValuePair<string, List<Vector3>> spots in Back)
 			{
-				foreach (KeyValuePair<string, List<Vector3>> item2 in Back)
+				if (spots.Value.Count > 0)
 				{
-					if (item2.Value.Count > 0)
-					{
-						CultureInfo ic = CultureInfo.InvariantCulture;
-						// Coordinates keep at most three decimals, e.g. 12.34567 is written as
-						// 12.346.
-						list.Add("Back." + item2.Key + "=" + string.Join("|", (from p in item2.Value
-							select p.x.ToString("0.###", ic) + ";" + p.y.ToString("0.###", ic) + ";" + p.z.ToString("0.###", ic)).ToArray()));
-					}
+					CultureInfo ic = CultureInfo.InvariantCulture;
+					// Coordinates keep at most three decimals, e.g. 12.34567 is written as
+					// 12.346.
+					list.Add("Back." + spots.Key + "=" + string.Join("|", (from p in spots.Value
+						select p.x.ToString("0.###", ic) + ";" + p.y.ToString("0.###", ic) + ";" + p.z.ToString("0.###", ic)).ToArray()));
 				}
-				foreach (KeyValuePair<string, string> item3 in Misc)
-				{
-					list.Add(item3.Key + "=" + item3.Value);
-				}
-				foreach (KeyValuePair<string, List<string>> groupOrder in GroupOrders)
-				{
-					list.Add("Groups." + groupOrder.Key + "=" + string.Join(",", groupOrder.Value.ToArray()));
-				}
-				foreach (KeyValuePair<string, HashSet<string>> t in Tracked)
-				{
-					// An empty set is written as "-" rather than as an empty value.
-					list.Add("Track." + t.Key + "=" + ((t.Value.Count > 0) ? string.Join("|", t.Value.ToArray()) : "-"));
-				}
-				File.WriteAllLines(FilePath, list.ToArray());
 			}
+			foreach (KeyValuePair<string, string> misc in Misc)
+			{
+				list.Add(misc.Key + "=" + misc.Value);
+			}
+			foreach (KeyValuePair<string, List<string>> groupOrder in GroupOrders)
+			{
+				list.Add("Groups." + groupOrder.Key + "=" + string.Join(",", groupOrder.Value.ToArray()));
+			}
+			foreach (KeyValuePair<string, HashSet<string>> tracked in Tracked)
+			{
+				// An empty set is written as "-" rather than as an empty value.
+				list.Add("Track." + tracked.Key + "=" + ((tracked.Value.Count > 0) ? string.Join("|", tracked.Value.ToArray()) : "-"));
+			}
+			File.WriteAllLines(FilePath, list.ToArray());
 		}
 		catch (Exception ex)
 		{

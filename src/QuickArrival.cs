@@ -52,22 +52,22 @@ public static class QuickArrival
 				return _otherMod;
 			}
 			_checked = true;
-			foreach (KeyValuePair<string, PluginInfo> item in Chainloader.PluginInfos)
+			foreach (KeyValuePair<string, PluginInfo> plugin in Chainloader.PluginInfos)
 			{
-				string text = item.Key ?? "";
-				string text2 = item.Value?.Metadata?.Name ?? "";
-				if (Has(text, "FastTeleport") || Has(text2, "Fast Teleport") || Has(text2, "FastTeleport"))
+				string guid = plugin.Key ?? "";
+				string name = plugin.Value?.Metadata?.Name ?? "";
+				if (Has(guid, "FastTeleport") || Has(name, "Fast Teleport") || Has(name, "FastTeleport"))
 				{
 					_otherMod = true;
-					Plugin.Log.LogInfo(text2 + " is installed: Portaler's QuickArrival stays off.");
+					Plugin.Log.LogInfo(name + " is installed: Portaler's QuickArrival stays off.");
 				}
-				if (Has(text, "QuickTeleport") || Has(text2, "QuickTeleport") || Has(text2, "Quick Teleport"))
+				if (Has(guid, "QuickTeleport") || Has(name, "QuickTeleport") || Has(name, "Quick Teleport"))
 				{
-					Plugin.Log.LogInfo(text2 + " is installed: Portaler trips still use Portaler's QuickArrival (set [Travel] QuickArrival = false to leave them to " + text2 + ").");
+					Plugin.Log.LogInfo(name + " is installed: Portaler trips still use Portaler's QuickArrival (set [Travel] QuickArrival = false to leave them to " + name + ").");
 				}
-				if (Has(text, "TeleportEverything") || Has(text2, "TeleportEverything") || Has(text2, "Teleport Everything") || Has(text, "TeleportCreatures") || Has(text2, "TeleportCreatures") || Has(text, "TeleportCarts") || Has(text2, "TeleportCarts"))
+				if (Has(guid, "TeleportEverything") || Has(name, "TeleportEverything") || Has(name, "Teleport Everything") || Has(guid, "TeleportCreatures") || Has(name, "TeleportCreatures") || Has(guid, "TeleportCarts") || Has(name, "TeleportCarts"))
 				{
-					Plugin.Log.LogInfo(text2 + " is installed: tames and carts can travel along on Portaler trips.");
+					Plugin.Log.LogInfo(name + " is installed: tames and carts can travel along on Portaler trips.");
 				}
 			}
 			return _otherMod;
@@ -96,7 +96,7 @@ public static class QuickArrival
 	public static void Begin(Player player)
 	{
 		// Enabled is checked only here, at the start of a trip.
-		_player = (Enabled ? player : null);
+		_player = Enabled ? player : null;
 	}
 
 	[HarmonyPatch(typeof(Player), "UpdateTeleport")]
@@ -104,7 +104,7 @@ public static class QuickArrival
 	{
 		private static void Prefix(Player __instance, float dt)
 		{
-			if (!(_player == null) && !(__instance != _player))
+			if (_player != null && __instance == _player)
 			{
 				// Once teleporting has ended the mark is dropped, so later teleports are left
 				// alone until Begin is called again.
@@ -119,23 +119,23 @@ public static class QuickArrival
 				}
 				try
 				{
-					ref float reference = ref Timer(__instance);
-					if (reference + dt <= 2f)
+					ref float timer = ref Timer(__instance);
+					if (timer + dt <= MoveAt)
 					{
-						CanvasGroup canvasGroup = ((Hud.instance != null) ? LoadingScreen(Hud.instance) : null);
+						CanvasGroup canvasGroup = Hud.instance != null ? LoadingScreen(Hud.instance) : null;
 						// The jump to 2 waits until the loading screen is nearly opaque or cannot
 						// be found, but happens anyway once the timer reaches 1.5 s.
-						if (canvasGroup == null || canvasGroup.alpha >= 0.99f || reference + dt >= 1.5f)
+						if (canvasGroup == null || canvasGroup.alpha >= 0.99f || timer + dt >= MaxFade)
 						{
-							reference = 2f;
+							timer = MoveAt;
 						}
 					}
-					else if (reference > 2f && reference + dt <= 8f)
+					else if (timer > MoveAt && timer + dt <= ArriveAt)
 					{
 						Vector3 position = Target(__instance);
 						if (ZNetScene.instance != null && ZNetScene.instance.IsAreaReady(position) && ZoneSystem.instance != null && ZoneSystem.instance.FindFloor(position, out var _))
 						{
-							reference = 8f;
+							timer = ArriveAt;
 						}
 					}
 				}
