@@ -378,14 +378,14 @@ namespace Portaler
         {
             // Draws the right arrow, mirrors it column by column into a new texture, then destroys
             // the temporary one.
-            var up = Arrow(col, size);
+            var right = Arrow(col, size);
             var t = new Texture2D(size, size, TextureFormat.RGBA32, false);
             for (var y = 0; y < size; y++)
-            for (var x = 0; x < size; x++) t.SetPixel(x, y, up.GetPixel(size - 1 - x, y));
+            for (var x = 0; x < size; x++) t.SetPixel(x, y, right.GetPixel(size - 1 - x, y));
             t.Apply();
             t.filterMode = FilterMode.Bilinear;
             t.hideFlags = HideFlags.HideAndDontSave;
-            UnityEngine.Object.Destroy(up);
+            UnityEngine.Object.Destroy(right);
             return t;
         }
 
@@ -488,8 +488,8 @@ namespace Portaler
                 var edge = Mathf.Clamp01(1f - Mathf.Abs(d - 0.86f) / 0.06f);
                 // The halo reaches 0.16 either side at up to 45% alpha; taking the maximum with
                 // the sharp band, d = 0.96 gives alpha of about 0.17.
-                var inner = Mathf.Clamp01(1f - Mathf.Abs(d - 0.86f) / 0.16f) * 0.45f;
-                var a = Mathf.Max(edge, inner);
+                var halo = Mathf.Clamp01(1f - Mathf.Abs(d - 0.86f) / 0.16f) * 0.45f;
+                var a = Mathf.Max(edge, halo);
                 t.SetPixel(x, y, Px(new Color(1f, 1f, 1f, a)));
             }
             t.Apply();
@@ -601,12 +601,12 @@ namespace Portaler
                 // off.
                 var d = Mathf.Sqrt(dx * dx + dy * dy) / pad;
                 // Hollow out the centre
-                var insideOnly = (x + 0.5f > pad && x + 0.5f < size - pad &&
+                var glow = (x + 0.5f > pad && x + 0.5f < size - pad &&
                                   y + 0.5f > pad && y + 0.5f < size - pad)
                     ? 0f
                     : Mathf.Clamp01(1f - d);
                 // Squaring steepens the falloff, and col.a scales the whole glow.
-                var a = insideOnly * insideOnly * col.a;
+                var a = glow * glow * col.a;
                 t.SetPixel(x, y, Px(new Color(col.r, col.g, col.b, a)));
             }
             t.Apply();

@@ -339,14 +339,14 @@ namespace Portaler
         /// <summary>The place for one character, arranged in front of the exit:
         /// three abreast with each row a little further out, so a whole pack
         /// lands together near the portal instead of pushing for one spot.</summary>
-        private static Vector3 Spot(Vector3 exit, Quaternion rot, int i)
+        private static Vector3 Spot(Vector3 front, Quaternion rot, int i)
         {
             // Slot i sits in column i mod 3, at -2, 0 or +2 m sideways. For example, slots 0, 1
             // and 2 are at -2, 0 and +2.
             float side = ((i % 3) - 1) * 2f;
             // Each group of three moves 2 m further out. Slot 3 is at side -2 m, 4.5 m ahead.
             float row = 2.5f + (i / 3) * 2f;
-            return exit + rot * new Vector3(side, 0f, row);
+            return front + rot * new Vector3(side, 0f, row);
         }
 
         private static void MoveCharacter(Character c, Vector3 pos)
@@ -497,11 +497,11 @@ namespace Portaler
             // tried level before any is tried uneven.
             for (int pass = 0; pass < 2 && !placed; pass++)
             {
-                foreach (Vector2 view in CartTries)
+                foreach (Vector2 place in CartTries)
                 {
                     // For example, with push 4.1, the place (-2.5, 1.5) puts the standing point
                     // 2.5 m to the left and 5.6 m ahead.
-                    Vector3 stand = standAt + frame * new Vector3(view.x, 0f, push + view.y);
+                    Vector3 stand = standAt + frame * new Vector3(place.x, 0f, push + place.y);
                     // Anchor at the floor near the player's own standing
                     // height.
                     stand.y = Floor(stand, floorNear);
@@ -514,7 +514,7 @@ namespace Portaler
                     string why;
                     if (!Fits(v, plan, pos, crot, pass == 0, out why))
                     {
-                        Plugin.Log.LogInfo($"Cart place {view} (pass {pass + 1}) not used: {why}");
+                        Plugin.Log.LogInfo($"Cart place {place} (pass {pass + 1}) not used: {why}");
                         continue;
                     }
 
@@ -525,8 +525,8 @@ namespace Portaler
                     placed = true;
                     // Rehitching is tried only when the player was moved onto the standing point,
                     // or the cart went straight ahead.
-                    retry = arrived || view == Vector2.zero;
-                    Plugin.Log.LogInfo($"Cart placed at {pos} (place {view}, pass {pass + 1}), you at {stand}");
+                    retry = arrived || place == Vector2.zero;
+                    Plugin.Log.LogInfo($"Cart placed at {pos} (place {place}, pass {pass + 1}), you at {stand}");
                     break;
                 }
             }
@@ -586,7 +586,7 @@ namespace Portaler
                 Transform t = v.transform;
                 // The inverse rotation turns world points into the cart's own frame.
                 Quaternion inv = Quaternion.Inverse(t.rotation);
-                bool first = false;
+                bool anyCorner = false;
                 Bounds box = default(Bounds);
                 foreach (Collider c in v.GetComponentsInChildren<Collider>())
                 {
@@ -601,13 +601,13 @@ namespace Portaler
                                                 (i & 2) == 0 ? b.min.y : b.max.y,
                                                 (i & 4) == 0 ? b.min.z : b.max.z);
                         Vector3 local = inv * (p - t.position);
-                        if (!first) { box = new Bounds(local, Vector3.zero); first = true; }
+                        if (!anyCorner) { box = new Bounds(local, Vector3.zero); anyCorner = true; }
                         else box.Encapsulate(local);
                     }
                 }
                 // When there is no solid collider, a 2 by 1.6 by 3 m box, 0.8 m up, stands in for
                 // the body.
-                if (!first) box = new Bounds(new Vector3(0f, 0.8f, 0f), new Vector3(2f, 1.6f, 3f));
+                if (!anyCorner) box = new Bounds(new Vector3(0f, 0.8f, 0f), new Vector3(2f, 1.6f, 3f));
 
                 // Without an attach point the hitch is taken to be at the
                 // front of the box.
@@ -675,13 +675,13 @@ namespace Portaler
                 // origin's height.
                 for (int i = 0; i < 4; i++)
                 {
-                    float depth = Floor(pos + crot * new Vector3((i & 1) == 0 ? b.min.x : b.max.x, 0f,
+                    float cornerFloor = Floor(pos + crot * new Vector3((i & 1) == 0 ? b.min.x : b.max.x, 0f,
                         (i & 2) == 0 ? b.min.z : b.max.z), own);
                     // One corner more than 1.2 m above or below the cart's own floor rejects the
                     // place.
-                    if (Mathf.Abs(depth - own) > MaxCorner)
+                    if (Mathf.Abs(cornerFloor - own) > MaxCorner)
                     {
-                        why = $"uneven floor ({depth - own:0.0} m at a corner)";
+                        why = $"uneven floor ({cornerFloor - own:0.0} m at a corner)";
                         return false;
                     }
                 }

@@ -1812,7 +1812,7 @@ namespace Portaler
         /// Height: 84 for title and hint, one 76 + 10 slot per choice, 40 for Close and StarSize
         /// (22) as space at the bottom. With two choices: 84 + 172 + 40 + 22 = 318.
         /// </summary>
-        private static Rect GraveRect() { return Centered(600f, GraveTop + GraveChoices.Count * (GraveBtnH + GraveGap) + GraveCloseH + StarSize); }
+        private static Rect GraveRect() { return Centered(GraveW, GraveTop + GraveChoices.Count * (GraveBtnH + GraveGap) + GraveCloseH + StarSize); }
         private static Rect GraveButton(Rect gr, int i) { return new Rect(gr.x + 22f, gr.y + GraveTop + i * (GraveBtnH + GraveGap), gr.width - 44f, GraveBtnH); }
         private static Rect GraveClose(Rect gr) { return new Rect(gr.x + 22f, gr.y + GraveTop + GraveChoices.Count * (GraveBtnH + GraveGap), gr.width - 44f, GraveCloseH); }
 
@@ -2001,7 +2001,7 @@ namespace Portaler
         /// <summary>
         /// GUI position under the focused row, used as the place where the pad opens the menu.
         /// </summary>
-        private static Vector2 _padRowScreen;
+        private static Vector2 _padRowGui;
         /// <summary>
         /// Top left of the scrollview in GUI units, from the last Repaint; PadRow adds row
         /// positions to it.
@@ -2161,7 +2161,7 @@ namespace Portaler
                 }
                 else if (PortalPad.Y)
                 {
-                    OpenMenu(p, _padRowScreen);
+                    OpenMenu(p, _padRowGui);
                 }
             }
             PortalPad.Clear();
@@ -2180,11 +2180,11 @@ namespace Portaler
                 case 2: // players
                 {
                     List<KeyValuePair<string, bool>> kp = _model != null ? _model.Known : PortalClient.KnownPlayers();
-                    Rect pr2 = PlayersRect(kp.Count);
-                    Rect done = PlayersDone(pr2);
+                    Rect pr = PlayersRect(kp.Count);
+                    Rect done = PlayersDone(pr);
                     for (int i = 0; i < kp.Count; i++)
                     {
-                        Rect rr = PlayerRow(pr2, i);
+                        Rect rr = PlayerRow(pr, i);
                         // Rows that would overlap the Done button are neither drawn nor clickable,
                         // so they are not targets either.
                         if (rr.yMax > done.y - 4f)
@@ -2207,18 +2207,18 @@ namespace Portaler
                 }
                 case 4: // link window
                 {
-                    Rect lr2 = LinkRect();
-                    t.Add(ChangeButton(lr2, 0));
-                    t.Add(ChangeButton(lr2, 1));
-                    t.Add(SwapButton(lr2));
-                    t.Add(DirRect(lr2, 0));
-                    t.Add(DirRect(lr2, 1));
+                    Rect lr = LinkRect();
+                    t.Add(ChangeButton(lr, 0));
+                    t.Add(ChangeButton(lr, 1));
+                    t.Add(SwapButton(lr));
+                    t.Add(DirRect(lr, 0));
+                    t.Add(DirRect(lr, 1));
                     for (int c = 0; c < 9; c++)
                     {
-                        t.Add(SwatchRect(lr2, c));
+                        t.Add(SwatchRect(lr, c));
                     }
-                    t.Add(LinkButton(lr2, 0));
-                    t.Add(LinkButton(lr2, 1));
+                    t.Add(LinkButton(lr, 0));
+                    t.Add(LinkButton(lr, 1));
                     // Start on Link when both ends are set, else on the To end's Change button
                     // when To is empty, else on the From one.
                     return LinkReady ? t.Count - 2 : (_linkTo == null ? 1 : 0);
@@ -2387,7 +2387,7 @@ namespace Portaler
             _hovered = p; // the map centers on it, as for the mouse
             // GUI point under the row's text start: scrollview origin plus row position, minus
             // scroll. The pad menu opens there.
-            _padRowScreen = new Vector2(_viewLeftGui + r.x + 40f, _viewTopGui + r.yMax - _scroll.y);
+            _padRowGui = new Vector2(_viewLeftGui + r.x + 40f, _viewTopGui + r.yMax - _scroll.y);
             if (!_padScroll)
             {
                 return;
@@ -2901,7 +2901,7 @@ namespace Portaler
                 if (c > 0 && Event.current.type == EventType.Repaint)
                 {
                     // Icon at most 20 units, smaller on a shorter board, centred in it.
-                    float s = Mathf.Min(20f, r.height - 8f);
+                    float s = Mathf.Min(CatSize, r.height - 8f);
                     GUI.DrawTexture(new Rect(r.center.x - s / 2f, r.center.y - s / 2f, s, s), _catIcons[c], ScaleMode.ScaleToFit, true);
                 }
             }
@@ -3494,7 +3494,7 @@ namespace Portaler
                     GUI.color = new Color(1f, 0.75f, 0.24f, 1f);
                     GUI.DrawTexture(new Rect(zone.x, y - 1.5f, zone.width, 3f), Texture2D.whiteTexture);
                     GUI.color = c;
-                    DrawRowVisual(new Rect(zone.x + 12f, _dragMouseY - 18f, zone.width - 12f, 36f), _drag, "row-hover", 1, true, null);
+                    DrawRowVisual(new Rect(zone.x + 12f, _dragMouseY - RowHeight / 2f, zone.width - 12f, RowHeight), _drag, "row-hover", 1, true, null);
                 }
                 if (e.rawType == EventType.MouseUp)
                 {
@@ -3762,7 +3762,7 @@ namespace Portaler
             Texture2D icon = p.Category > 0 ? _catIcons[p.Category] : null;
             if (icon != null)
             {
-                GUI.DrawTexture(new Rect(x, r.y + (r.height - 20f) / 2f, 20f, 20f), icon, ScaleMode.ScaleToFit, true);
+                GUI.DrawTexture(new Rect(x, r.y + (r.height - CatSize) / 2f, CatSize, CatSize), icon, ScaleMode.ScaleToFit, true);
             }
             GUI.color = saved;
         }
@@ -4561,7 +4561,7 @@ namespace Portaler
             }
             Rect rr = RenameRect();
             Rect nr = RenameFieldRect(rr);
-            Vector2 m = _ownOpen ? new Vector2(-9999f, -9999f) : Pointer(ev);
+            Vector2 m = _ownOpen ? Nowhere : Pointer(ev);
             if (ev.type == EventType.Repaint)
             {
                 DimScreen();

@@ -174,12 +174,12 @@ namespace Portaler {
 		static Color Recolor(Color orig, Color target) {
 			// Hue from the new colour; saturation the new colour's, scaled by the original's (at least 60%);
 			// brightness the original's, scaled by how bright the new colour is (from 12% to full).
-			float _s, _v, ts, tv; Color.RGBToHSV(orig, out _, out _s, out _v); Color.RGBToHSV(target, out float hue, out ts, out tv);
+			float os, ov, ts, tv; Color.RGBToHSV(orig, out _, out os, out ov); Color.RGBToHSV(target, out float hue, out ts, out tv);
 			// Example: an original with saturation 0.2 and value 0.8, recoloured to pure red
 			// (saturation 1, value 1), gets saturation 1 × max(0.2, 0.6) = 0.6 and value 0.8. A
 			// black target would instead give value 0.8 × 0.12 = 0.096.
-			float sat = Mathf.Clamp01(ts * Mathf.Max(_s, 0.6f));
-			float val = _v * Mathf.Lerp(0.12f, 1f, tv);
+			float sat = Mathf.Clamp01(ts * Mathf.Max(os, 0.6f));
+			float val = ov * Mathf.Lerp(0.12f, 1f, tv);
 			// The HDR flag lets a value above 1 from an HDR original pass through unclamped.
 			Color y = Color.HSVToRGB(hue, sat, val, true);
 			y.a = orig.a;
@@ -275,7 +275,7 @@ namespace Portaler {
 							Speed = Copy(ps.colorBySpeed.color),
 							HasCustom1 = cd.enabled && cd.GetMode(ParticleSystemCustomData.Custom1) == ParticleSystemCustomDataMode.Color,
 							HasCustom2 = cd.enabled && cd.GetMode(ParticleSystemCustomData.Custom2) == ParticleSystemCustomDataMode.Color,
-							Amount = gradient ? 1f : surface ? 0.5f : 0f, Mix = surface && !gradient };
+							Amount = gradient ? 1f : surface ? SwirlTint : 0f, Mix = surface && !gradient };
 						if (fr.HasCustom1) fr.Custom1 = Copy(cd.GetColor(ParticleSystemCustomData.Custom1));
 						if (fr.HasCustom2) fr.Custom2 = Copy(cd.GetColor(ParticleSystemCustomData.Custom2));
 						o.Fire.Add(fr);
@@ -375,23 +375,23 @@ namespace Portaler {
 				// Portals without a colour get a warm amber arrow.
 				Color tint = PortalColors.Has(portal.Color) ? PortalColors.Get(portal.Color) : new Color(1f, 0.75f, 0.3f);
 				// With the picture font on, the name is drawn in it whenever it can be.
-				string arch = Plugin.FloatingNamePictureFont.Value ? PortalFont.Prepare(linked.DisplayName) : null;
-				if (arch != null) {
+				string prepared = Plugin.FloatingNamePictureFont.Value ? PortalFont.Prepare(linked.DisplayName) : null;
+				if (prepared != null) {
 					float runeSize = Mathf.Lerp(30f, 16f, k);
-					float runeW = PortalFont.Width(arch, runeSize), arrowPx = runeSize * 0.9f, gap = runeSize * 0.3f;
+					float runeW = PortalFont.Width(prepared, runeSize), arrowPx = runeSize * 0.9f, gap = runeSize * 0.3f;
 					// GUI coordinates run down from the top of the screen, while screen points run
 					// up from the bottom, hence Screen.height − screen.y. The arrow, gap and runes
 					// are centred together on screen.x.
 					float left = screen.x - (arrowPx + gap + runeW) / 2f, y = Screen.height - screen.y - runeSize / 2f;
 					// GUI.color is global GUI state, so it is saved and restored to keep the tint
 					// off later drawing.
-					Color c1 = GUI.color;
+					Color saved = GUI.color;
 					GUI.color = new Color(0f, 0f, 0f, 0.6f * alpha);
 					GUI.DrawTexture(new Rect(left + 1.5f, y + (runeSize - arrowPx) / 2f + 1.5f, arrowPx, arrowPx), _arrow);
 					GUI.color = new Color(tint.r, tint.g, tint.b, alpha);
 					GUI.DrawTexture(new Rect(left, y + (runeSize - arrowPx) / 2f, arrowPx, arrowPx), _arrow);
-					GUI.color = c1;
-					PortalFont.Draw(arch, left + arrowPx + gap, y, runeSize, alpha);
+					GUI.color = saved;
+					PortalFont.Draw(prepared, left + arrowPx + gap, y, runeSize, alpha);
 					continue;
 				}
 				// _name is one style shared by every label, so its size and colour are set again
@@ -399,8 +399,8 @@ namespace Portaler {
 				_name.fontSize = fontSize;
 				Content.text = linked.DisplayName;
 				Vector2 size = _name.CalcSize(Content);
-				float arrow = fontSize * 0.9f, gapTextures = fontSize * 0.3f;
-				float width = arrow + gapTextures + size.x;
+				float arrow = fontSize * 0.9f, textGap = fontSize * 0.3f;
+				float width = arrow + textGap + size.x;
 				float x = screen.x - width / 2f; // arrow and name are centred together above the portal
 				float top = Screen.height - screen.y - size.y / 2f;
 				// A dark shadow of the arrow and the name, offset by 1.5 px, drawn first.
@@ -409,13 +409,13 @@ namespace Portaler {
 				// (size.y − arrow) / 2 centres the arrow vertically against the line of text.
 				GUI.DrawTexture(new Rect(x + 1.5f, top + (size.y - arrow) / 2f + 1.5f, arrow, arrow), _arrow);
 				_name.normal.textColor = new Color(0f, 0f, 0f, 0.75f * alpha);
-				_name.Draw(new Rect(x + arrow + gapTextures + 1.5f, top + 1.5f, size.x, size.y), Content, false, false, false, false);
+				_name.Draw(new Rect(x + arrow + textGap + 1.5f, top + 1.5f, size.x, size.y), Content, false, false, false, false);
 				GUI.color = new Color(tint.r, tint.g, tint.b, alpha);
 				GUI.DrawTexture(new Rect(x, top + (size.y - arrow) / 2f, arrow, arrow), _arrow);
 				GUI.color = baseColor;
 				// The name itself in ivory.
 				_name.normal.textColor = new Color(1f, 0.96f, 0.88f, alpha);
-				_name.Draw(new Rect(x + arrow + gapTextures, top, size.x, size.y), Content, false, false, false, false);
+				_name.Draw(new Rect(x + arrow + textGap, top, size.x, size.y), Content, false, false, false, false);
 			}
 		}
 		/// <summary>
