@@ -8,7 +8,7 @@ using HarmonyLib;
 namespace Portaler
 {
     /// <summary>Direct access to the minimap's private pin list.</summary>
-    internal class AccessTools_FieldRef
+    internal class MinimapPins
     {
         public List<Minimap.PinData> Get(Minimap m) => _ref.Invoke(m);
 

@@ -42,17 +42,17 @@ internal static class Patches
 	{
 		private static bool Prefix(TeleportWorldTrigger __instance, Collider colliderIn)
 		{
-			Player component = colliderIn.GetComponent<Player>();
-			if (component == null || component != Player.m_localPlayer)
+			Player player = colliderIn.GetComponent<Player>();
+			if (player == null || player != Player.m_localPlayer)
 			{
 				// Returning false always skips the game's own handler, so no vanilla teleport
 				// happens; objects other than the local player are ignored.
 				return false;
 			}
-			TeleportWorld componentInParent = __instance.GetComponentInParent<TeleportWorld>();
-			if (componentInParent != null)
+			TeleportWorld portal = __instance.GetComponentInParent<TeleportWorld>();
+			if (portal != null)
 			{
-				PortalClient.OnPortalEntered(componentInParent);
+				PortalClient.OnPortalEntered(portal);
 			}
 			return false;
 		}
@@ -157,14 +157,14 @@ internal static class Patches
 	{
 		private static void Postfix(Piece __instance)
 		{
-			if (!(__instance.GetComponent<TeleportWorld>() == null))
+			if (__instance.GetComponent<TeleportWorld>() != null)
 			{
-				ZNetView component = __instance.GetComponent<ZNetView>();
-				if (!(component == null) && component.IsValid() && !(ZRoutedRpc.instance == null))
+				ZNetView view = __instance.GetComponent<ZNetView>();
+				if (view != null && view.IsValid() && ZRoutedRpc.instance != null)
 				{
 					// Only pieces with a TeleportWorld and a valid net view send the routed call
 					// Portaler_NewPortal, carrying the ZDO id and position.
-					ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_NewPortal", component.GetZDO().m_uid, __instance.transform.position);
+					ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcNewPortal, view.GetZDO().m_uid, __instance.transform.position);
 				}
 			}
 		}
@@ -247,9 +247,9 @@ internal static class Patches
 		private static void Postfix()
 		{
 			Perf.Token token = Perf.Begin();
-			// Time spent hiding pins is recorded under Perf.S.Hide.
+			// Time spent hiding pins is recorded under Perf.Part.Hide.
 			PortalClient.HideForeignPins();
-			Perf.End(Perf.S.Hide, token);
+			Perf.End(Perf.Part.Hide, token);
 		}
 	}
 

@@ -1,7 +1,7 @@
 /*
  * Times the mod's own work and its growth in managed memory while the PerfLog setting is on, and
  * logs a summary every 10 seconds of real time. Callers wrap a section in Begin and End. End adds
- * the elapsed time and any memory growth to per-frame buckets, indexed by the S value. When a call
+ * the elapsed time and any memory growth to per-frame buckets, indexed by the Part value. When a call
  * sees a new Time.frameCount, the previous frame is closed into running sums and maxima. Tick runs
  * once per frame and writes the summary and resets the sums once the interval has passed. A
  * separate tracker follows one teleport from TeleportStarted through TeleportTick and logs when it
@@ -35,7 +35,7 @@ namespace Portaler
         /// <summary>
         /// Order must match Names, and Count sizes every per-part array.
         /// </summary>
-        public enum S
+        public enum Part
         {
             ServerTick,
             ClientTick,
@@ -53,7 +53,7 @@ namespace Portaler
         }
 
         /// <summary>
-        /// Log labels indexed by S; the Travel part is printed as "click".
+        /// Log labels indexed by Part; the Travel part is printed as "click".
         /// </summary>
         private static readonly string[] Names =
         {
@@ -62,22 +62,22 @@ namespace Portaler
 
         // Which parts run inside another measured part (cliTick or gui); adding those to the per-frame total would count the
         // same time twice.
-        private static bool Nested(int i) => i == (int)S.PinScan || i == (int)S.PinRefresh || i == (int)S.Line || i == (int)S.Travel
-                                             || i == (int)S.MapClose || i == (int)S.TpStart;
+        private static bool Nested(int i) => i == (int)Part.PinScan || i == (int)Part.PinRefresh || i == (int)Part.Line || i == (int)Part.Travel
+                                             || i == (int)Part.MapClose || i == (int)Part.TpStart;
 
         /// <summary>
         /// Time per part for the frame now open; several End calls in one frame add up here.
         /// </summary>
-        private static readonly double[] FrameMs = new double[(int)S.Count];
+        private static readonly double[] FrameMs = new double[(int)Part.Count];
         private static long _frameAlloc;
         /// <summary>
         /// −1 means no frame is open, so the next new frame starts without closing anything.
         /// </summary>
         private static int _frame = -1;
         private static int _guiCalls;
-        private static readonly double[] SumMs = new double[(int)S.Count];
-        private static readonly double[] MaxMs = new double[(int)S.Count];
-        private static readonly int[] Hits = new int[(int)S.Count];
+        private static readonly double[] SumMs = new double[(int)Part.Count];
+        private static readonly double[] MaxMs = new double[(int)Part.Count];
+        private static readonly int[] Hits = new int[(int)Part.Count];
         private static double _sumTotal, _maxTotal, _sumFrame, _maxFrame;
         private static long _sumAlloc, _maxAlloc;
         private static int _frames;
@@ -109,25 +109,25 @@ namespace Portaler
             // A default Token has Valid false, so the matching End ignores it and measuring costs
             // nothing while the setting is off.
             if (!On) return default;
-            return new Token { T = Stopwatch.GetTimestamp(), M = Profiler.GetMonoUsedSizeLong(), Valid = true };
+            return new Token { Timestamp = Stopwatch.GetTimestamp(), Memory = Profiler.GetMonoUsedSizeLong(), Valid = true };
         }
 
-        public static void End(S s, Token t)
+        public static void End(Part part, Token t)
         {
             if (!t.Valid) return;
-            double ms = (Stopwatch.GetTimestamp() - t.T) * MsPerTick;
-            long mem = Profiler.GetMonoUsedSizeLong() - t.M;
+            double ms = (Stopwatch.GetTimestamp() - t.Timestamp) * MsPerTick;
+            long mem = Profiler.GetMonoUsedSizeLong() - t.Memory;
             // Called before adding, so time from a new frame is not booked into the previous
             // frame's buckets.
             NewFrameIfNeeded();
-            FrameMs[(int)s] += ms;
-            ++Hits[(int)s];
+            FrameMs[(int)part] += ms;
+            ++Hits[(int)part];
             // GC-managed memory only shrinks when the collector runs, and the collector does not run on every frame, so the
             // difference across one spot is negative as often as positive: only the growth counts as memory use.
             if (mem > 0L) _frameAlloc += mem;
             // Unity calls OnGUI several times a frame, once per GUI event, and this counts those
             // calls.
-            if (s == S.Gui) ++_guiCalls;
+            if (part == Part.Gui) ++_guiCalls;
         }
 
         public static void Tick()
@@ -274,9 +274,9 @@ namespace Portaler
         }
 
         /// <summary>
-        /// T is the Stopwatch timestamp, M the managed memory in use at Begin, and Valid tells End
-        /// whether to record.
+        /// Timestamp is the Stopwatch timestamp, Memory the managed memory in use at Begin, and
+        /// Valid tells End whether to record.
         /// </summary>
-        public struct Token { public long T; public long M; public bool Valid; }
+        public struct Token { public long Timestamp; public long Memory; public bool Valid; }
     }
 }

@@ -159,13 +159,13 @@ namespace Portaler
             {
                 // The server and client ticks are timed apart, and the pad tick is counted within
                 // the client time.
-                var sw = Perf.Begin();
+                var token = Perf.Begin();
                 PortalServer.Tick();
-                Perf.End(Perf.S.ServerTick, sw);
-                sw = Perf.Begin();
+                Perf.End(Perf.Part.ServerTick, token);
+                token = Perf.Begin();
                 PortalClient.Tick();
                 PortalPad.Tick();
-                Perf.End(Perf.S.ClientTick, sw);
+                Perf.End(Perf.Part.ClientTick, token);
             }
             catch (System.Exception e) { Log.LogError(e); }
         }
@@ -176,12 +176,12 @@ namespace Portaler
             {
                 // LateUpdate runs after every Update of the frame, so these steps see the state
                 // that the frame's Updates left behind.
-                var sw = Perf.Begin();
+                var token = Perf.Begin();
                 PortalClient.HideForeignPins();
-                Perf.End(Perf.S.Hide, sw);
-                sw = Perf.Begin();
+                Perf.End(Perf.Part.Hide, token);
+                token = Perf.Begin();
                 PortalClient.ScalePins();
-                Perf.End(Perf.S.Scale, sw);
+                Perf.End(Perf.Part.Scale, token);
                 // Floating-name upkeep is not timed.
                 PortalVisuals.Tick();
                 // The teleport tracker runs before Perf.Tick, so a report written this frame
@@ -199,11 +199,11 @@ namespace Portaler
                 // IMGUI draws in call order, so the list drawn next appears on top of the floating
                 // names; the names are not timed.
                 PortalVisuals.DrawFloatingNames();
-                var sw = Perf.Begin();
+                var token = Perf.Begin();
                 PortalUI.Draw();
                 // Because OnGUI runs several times a frame, this adds up to the frame's gui time
                 // and its call count.
-                Perf.End(Perf.S.Gui, sw);
+                Perf.End(Perf.Part.Gui, token);
             }
             catch (System.Exception e) { Log.LogError(e); }
         }

@@ -343,7 +343,7 @@ public static class PortalClient
         if (Time.time >= _nextForeignScan)
         {
             _nextForeignScan = Time.time + 0.5f;
-            ReskinForeignPins();
+            CollectForeignPins();
         }
 
         if (!Active)
@@ -576,8 +576,8 @@ public static class PortalClient
     // Pins placed by others
     // ---------------------------------------------------------------------
 
-    private static readonly AccessTools_FieldRef PinsField =
-        new AccessTools_FieldRef();
+    private static readonly MinimapPins PinsField =
+        new MinimapPins();
 
     // sprites WE put on pins, so our pins can be told from someone else's
     private static readonly HashSet<Sprite> OurSprites = new HashSet<Sprite>();
@@ -587,7 +587,7 @@ public static class PortalClient
 
     /// Collects the pins that are not ours but sit within a portal's footprint.
     /// Player, death, ping and shout pins are left alone
-    private static void ReskinForeignPins()
+    private static void CollectForeignPins()
     {
         // rebuilt fully each scan
         HiddenForeign.Clear();

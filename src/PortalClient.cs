@@ -71,7 +71,7 @@ namespace Portaler
     /// Distance the player may walk from the source before the session closes. Activate sets it to
     /// 4 for walk-in sessions and 9 for key-opened ones.
     /// </summary>
-    private static float _leaveDistance = 4f;
+    private static float _leaveDistance = LeaveDistance;
     private const float LeaveDistance = 4f;
     private const float LeaveDistanceWorld = 9f;
 
@@ -96,7 +96,7 @@ namespace Portaler
     /// </summary>
     private static bool _sourceAllowAllItems = true;
     /// <summary>
-    /// Next Time.time at which ReskinForeignPins may run. This throttles the full pin scan to twice
+    /// Next Time.time at which CollectForeignPins may run. This throttles the full pin scan to twice
     /// a second.
     /// </summary>
     private static float _nextForeignScan;
@@ -112,8 +112,8 @@ namespace Portaler
     /// </summary>
     private static readonly HashSet<Sprite> OurSprites = new HashSet<Sprite>();
 
-    private static readonly AccessTools_FieldRef PinsField =
-      new AccessTools_FieldRef();
+    private static readonly MinimapPins PinsField =
+      new MinimapPins();
 
     private static Canvas _mapCanvas;
 
@@ -202,9 +202,9 @@ namespace Portaler
     public static void RequestList()
     {
       if(ZRoutedRpc.instance == null)  return;
-      ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_RequestList");
+      ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcRequestList);
       if(LocalPlayerId != 0)
-        ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_RequestFavs",
+        ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcRequestFavs,
             LocalPlayerId);
     }
 
@@ -245,7 +245,7 @@ namespace Portaler
       if(to != null && to.Id == from.Id)  return;
       from.LinkTarget = to != null ? to.Id : ZDOID.None;
       DataVersion++;
-      ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_SetLink",
+      ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcSetLink,
           from.Id, to != null ? to.Id : ZDOID.None);
     }
 
@@ -260,7 +260,7 @@ namespace Portaler
       DataVersion++;
       _pinsDirty = true;
       ZRoutedRpc.instance.InvokeRoutedRPC(
-          "Portaler_SetColor", p.Id, p.Color);
+          PortalServer.RpcSetColor, p.Id, p.Color);
     }
 
     /// <summary>
@@ -316,7 +316,7 @@ namespace Portaler
       var pkg = new ZPackage();
       pkg.Write(FavOrder.Count);
       foreach(ZDOID id in FavOrder)  pkg.Write(id);
-      ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_SetFavOrder",
+      ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcSetFavOrder,
           LocalPlayerId, pkg);
     }
 
@@ -333,7 +333,7 @@ namespace Portaler
       p.Category = category;
       _pinsDirty = true;
       DataVersion++;
-      ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_SetCategory",
+      ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcSetCategory,
           p.Id, category);
     }
 
@@ -552,7 +552,7 @@ namespace Portaler
             .PlatformUserID.ToString();
       }
       catch {}
-      ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_Rename",
+      ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcRename,
           portal.Id, text, user);
       // Local copies are updated after the send, so the pins and list show the new name before the
       // server's list arrives.
@@ -587,7 +587,7 @@ namespace Portaler
           break;
       }
       DataVersion++;
-      ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_ToggleFav",
+      ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcToggleFav,
           LocalPlayerId, p.Id);
     }
 
@@ -753,15 +753,15 @@ namespace Portaler
       {
         Perf.Token pt = Perf.Begin();
         RefreshPins();
-        Perf.End(Perf.S.PinRefresh, pt);
+        Perf.End(Perf.Part.PinRefresh, pt);
       }
       UpdateRename();
       if(Time.time >= _nextForeignScan)
       {
         _nextForeignScan = Time.time + 0.5f;
         Perf.Token ft = Perf.Begin();
-        ReskinForeignPins();
-        Perf.End(Perf.S.PinScan, ft);
+        CollectForeignPins();
+        Perf.End(Perf.Part.PinScan, ft);
       }
       if(!Active)
       {
@@ -892,9 +892,9 @@ namespace Portaler
       string text = vanilla ?? "";
       if(Localization.instance != null)
       {
-        string use = Localization.instance.Localize("$piece_portal_settag");
-        if(!string.IsNullOrEmpty(use))
-          text = text.Replace(use, "Edit portal");
+        string setTag = Localization.instance.Localize("$piece_portal_settag");
+        if(!string.IsNullOrEmpty(setTag))
+          text = text.Replace(setTag, "Edit portal");
       }
       PortalInfo linked = LinkOf(p);
       var sb = new System.Text.StringBuilder(text);
@@ -1126,10 +1126,10 @@ namespace Portaler
                              : (float)Screen.width / Screen.height;
       // The panel is measured as PanelRight over screen width. visibleFraction never drops below
       // 0.3, so a very wide panel cannot force an extreme zoom-out.
-      float panelWidth = Mathf.Clamp01(
+      float panelFraction = Mathf.Clamp01(
           PortalUI.PanelRight / Mathf.Max(1f, Screen.width));
       float visibleFraction
-          = Mathf.Max(0.3f, 1f - panelWidth);
+          = Mathf.Max(0.3f, 1f - panelFraction);
 
       // Example: source (0,0) and target (1000,0) give x −150..1400 and z −400..400. With
       // metersPerZoom 10000, aspect 1.78 and panel 0.25, height needs 0.08 and width needs
@@ -1144,7 +1144,7 @@ namespace Portaler
       // Continuing the example, spanX ≈ 2065 m and panelMeters ≈ 258 m, so the centre x moves from
       // 625 to about 367 to offset the view by half the panel's share.
       float spanX       = zoom * metersPerZoom * viewAspect;
-      float panelMeters = panelWidth * 0.5f * spanX;
+      float panelMeters = panelFraction * 0.5f * spanX;
       center = new Vector3((minX + maxX) * 0.5f - panelMeters, to.y,
                             (minZ + maxZ) * 0.5f);
       instant = false;
@@ -1237,12 +1237,12 @@ namespace Portaler
 
       if(_moving)
       {
-        float time = _moveTime <= 0f
+        float progress = _moveTime <= 0f
                      ? 1f
                      : Mathf.Clamp01((Time.unscaledTime - _moveStart)
                                     / _moveTime);
         // Smoothstep easing, so the motion starts and ends with zero speed.
-        float eased = time * time * (3f - 2f * time);
+        float eased = progress * progress * (3f - 2f * progress);
         Vector3 offset = Vector3.Lerp(_fromOffset, _targetOffset, eased);
         // Zoom is interpolated in log space so it scales by a steady factor. From 0.02 to 0.2 at
         // eased 0.5, it gives √(0.004) ≈ 0.063 instead of 0.11.
@@ -1252,7 +1252,7 @@ namespace Portaler
             eased));
         // The last step lands exactly on the target. Finishing a return also forgets the saved
         // view.
-        if(time >= 1f)
+        if(progress >= 1f)
         {
           offset  = _targetOffset;
           zoom    = _targetZoom;
@@ -1278,7 +1278,7 @@ namespace Portaler
       {
         Perf.Token lt = Perf.Begin();
         FlowLine.Show(map, SourcePosition, glowTarget.Position);
-        Perf.End(Perf.S.Line, lt);
+        Perf.End(Perf.Part.Line, lt);
       }
       else FlowLine.Hide();
     }
@@ -1374,15 +1374,15 @@ namespace Portaler
       Prefs.PushBack(SourcePosition);
       Prefs.SetMisc("Dest", PosText(target.Position));
       if(ZRoutedRpc.instance != null && LocalPlayerId != 0)
-        ZRoutedRpc.instance.InvokeRoutedRPC("Portaler_Trip",
+        ZRoutedRpc.instance.InvokeRoutedRPC(PortalServer.RpcTrip,
             LocalPlayerId, player.GetPlayerName(), target.Id);
       Perf.TeleportStarted(target, dest,
           Utils.DistanceXZ(SourcePosition, target.Position));
-      Perf.End(Perf.S.Travel, pt);
+      Perf.End(Perf.Part.Travel, pt);
 
       pt = Perf.Begin();
       Deactivate(true);
-      Perf.End(Perf.S.MapClose, pt);
+      Perf.End(Perf.Part.MapClose, pt);
       pt = Perf.Begin();
       PortalCompanions.Trip trip
           = PortalCompanions.Collect(player, _sourceAllowAllItems, Restricted);
@@ -1391,7 +1391,7 @@ namespace Portaler
       QuickArrival.Begin(player);
       if(player.TeleportTo(dest, target.Rotation, true) && trip != null)
         PortalCompanions.Send(player, trip, dest, target.Rotation);
-      Perf.End(Perf.S.TpStart, pt);
+      Perf.End(Perf.Part.TpStart, pt);
       Plugin.Log.LogInfo("Teleporting to " + target.DisplayName);
     }
 
@@ -1512,7 +1512,7 @@ namespace Portaler
     /// Our pins, pins with our sprites, and player, death, ping and shout pins are exempt. The list
     /// is cleared first, so with no minimap or portals nothing stays hidden.
     /// </summary>
-    private static void ReskinForeignPins()
+    private static void CollectForeignPins()
     {
       HiddenForeign.Clear();
       if(Minimap.instance == null || Portals.Count == 0)  return;

@@ -93,15 +93,15 @@ namespace Portaler
             EnsureLoaded();
             ProcessPending();
             Rebuild();
-            if (_tripsDirty) { _tripsDirty = false; SendTrips(0); }
-            var v = Plugin.VanillaRestrictions.Value;
-            if (!_sentRestrictions || v != _lastRestrictions)
-            { _sentRestrictions = true; _lastRestrictions = v; SendSettings(0); }
+            if (_tripsDirty) { _tripsDirty = false; SendTrips(ZRoutedRpc.Everybody); }
+            var restricted = Plugin.VanillaRestrictions.Value;
+            if (!_sentRestrictions || restricted != _lastRestrictions)
+            { _sentRestrictions = true; _lastRestrictions = restricted; SendSettings(ZRoutedRpc.Everybody); }
         }
 
         static void SendSettings(long target)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Portaler_Settings",
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, PortalClient.RpcSettings,
                 new object[] { Plugin.VanillaRestrictions.Value });
         }
 
@@ -128,7 +128,7 @@ namespace Portaler
             if (name.Length > 40) name = name.Substring(0, 40);
             Trips[playerId] = new Trip { Key = key, Time = DateTime.UtcNow.Ticks, Name = name };
             Save();
-            SendTrips(0);
+            SendTrips(ZRoutedRpc.Everybody);
         }
 
         static void SendTrips(long target)
@@ -145,7 +145,7 @@ namespace Portaler
                 pkg.Write(KeyToId[kv.Value.Key]);
                 pkg.Write(Math.Max(0L, (now - kv.Value.Time) / 10000000));
             }
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Portaler_Trips", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, PortalClient.RpcTrips, new object[] { pkg });
         }
 
         static void OnRequestFavs(long sender, long playerId)
@@ -180,18 +180,18 @@ namespace Portaler
             var zdo = ZDOMan.instance.GetZDO(id);
             if (zdo == null) return;
             name = (name ?? "").Trim();
-            if (name.Length > 25) name = name.Substring(0, 25);
+            if (name.Length > PortalClient.MaxNameLength) name = name.Substring(0, PortalClient.MaxNameLength);
             if (zdo.HasOwner() && !zdo.IsOwner() && ZNet.instance.GetPeer(zdo.GetOwner()) != null)
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, id, "RPC_SetTag", name, author ?? "");
             }
             else
             {
-                bool owned = !zdo.IsOwner();
-                if (owned) zdo.SetOwner(ZDOMan.GetSessionID());
+                bool borrowed = !zdo.IsOwner();
+                if (borrowed) zdo.SetOwner(ZDOMan.GetSessionID());
                 zdo.Set(ZDOVars.s_tag, name);
                 zdo.Set(ZDOVars.s_tagauthor, author ?? "");
-                if (owned) zdo.SetOwner(0L);
+                if (borrowed) zdo.SetOwner(0L);
             }
             ZDOMan.instance.SetDirtyPortals();
             Plugin.Log.LogInfo("Portal renamed to '" + name + "'");
@@ -264,14 +264,14 @@ namespace Portaler
             if (Order.TryGetValue(playerId, out var saved))
                 foreach (var k in saved) if (KeyToId.TryGetValue(k, out var z)) ordered.Add(z);
             WriteIds(pkg, ordered);
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Portaler_Favs", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, PortalClient.RpcFavs, new object[] { pkg });
         }
 
         static void BroadcastShared()
         {
             var pkg = new ZPackage();
             WriteIds(pkg, SharedIds());
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "Portaler_Shared", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, PortalClient.RpcShared, new object[] { pkg });
         }
 
         static List<ZDOID> SharedIds()
@@ -317,8 +317,8 @@ namespace Portaler
                 {
                     var biome = Biomes.CodeAt(zdo.GetPosition());
                     Counters.TryGetValue(biome, out var last);
-                    int num = last + 1; Counters[biome] = num;
-                    var name = $"{biome}-{num:000}";
+                    int next = last + 1; Counters[biome] = next;
+                    var name = $"{biome}-{next:000}";
                     ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, p.Id, "RPC_SetTag", name, "");
                     Plugin.Log.LogInfo("Named new portal " + key + " as " + name);
                 }
@@ -383,7 +383,7 @@ namespace Portaler
             if (hash == _lastHash) return;
             if (_lastHash.Length > 0) ZDOMan.instance.SetDirtyPortals();
             _lastHash = hash; _current = list;
-            Send(0);
+            Send(ZRoutedRpc.Everybody);
             _tripsDirty = true;
         }
 
@@ -392,7 +392,7 @@ namespace Portaler
         {
             var pkg = new ZPackage();
             PortalInfo.WriteList(pkg, _current);
-            ZRoutedRpc.instance.InvokeRoutedRPC(target, "Portaler_List", new object[] { pkg });
+            ZRoutedRpc.instance.InvokeRoutedRPC(target, PortalClient.RpcList, new object[] { pkg });
         }
 
         static void SeedCounter(string name)
@@ -401,20 +401,20 @@ namespace Portaler
             var m = AutoName.Match(name);
             if (!m.Success) return;
             var biome = m.Groups[1].Value;
-            if (!int.TryParse(m.Groups[2].Value, out var num)) return;
+            if (!int.TryParse(m.Groups[2].Value, out var number)) return;
             Counters.TryGetValue(biome, out var cur);
-            if (num > cur) { Counters[biome] = num; Save(); }
+            if (number > cur) { Counters[biome] = number; Save(); }
         }
 
         static string Hash(List<PortalInfo> list)
         {
-            var id = new StringBuilder();
-            foreach (var v in list.OrderBy(p => p.Id.UserID).ThenBy(p => p.Id.ID))
-                id.Append(v.Id.UserID).Append(':').Append(v.Id.ID).Append('|').Append(v.Name).Append('|')
-                  .Append(Mathf.RoundToInt(v.Position.x)).Append(',').Append(Mathf.RoundToInt(v.Position.z))
-                  .Append('|').Append(v.BuiltAt).Append('|').Append(v.Category).Append('|').Append(v.Color)
-                  .Append('|').Append(v.LinkTarget.UserID).Append(':').Append(v.LinkTarget.ID).Append(';');
-            return id.ToString();
+            var sb = new StringBuilder();
+            foreach (var portal in list.OrderBy(p => p.Id.UserID).ThenBy(p => p.Id.ID))
+                sb.Append(portal.Id.UserID).Append(':').Append(portal.Id.ID).Append('|').Append(portal.Name).Append('|')
+                  .Append(Mathf.RoundToInt(portal.Position.x)).Append(',').Append(Mathf.RoundToInt(portal.Position.z))
+                  .Append('|').Append(portal.BuiltAt).Append('|').Append(portal.Category).Append('|').Append(portal.Color)
+                  .Append('|').Append(portal.LinkTarget.UserID).Append(':').Append(portal.LinkTarget.ID).Append(';');
+            return sb.ToString();
         }
 
         static string Key(Vector3 pos) => Mathf.RoundToInt(pos.x * 10) + "_" + Mathf.RoundToInt(pos.y * 10) + "_" + Mathf.RoundToInt(pos.z * 10);

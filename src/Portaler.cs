@@ -13,7 +13,7 @@ using UnityEngine.UI;
 
 namespace Portaler
 {
-    internal class AccessTools_FieldRef
+    internal class MinimapPins
     {
         public List<Minimap.PinData> Get(Minimap m) => _ref(m);
         private readonly AccessTools.FieldRef<Minimap, List<Minimap.PinData>> _ref =
